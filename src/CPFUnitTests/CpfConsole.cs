@@ -822,7 +822,7 @@ namespace CPFUnitTests
                     // The value is cast to float, so the bounds are exclusive: more than 4 and
                     // less than 300.
                     if ((float)val > 4 && (float)val < 300)
-                        CPF.Mission.descendTable[9].pressure = (float)val;
+                        CPF.Mission.descendTable[0].pressure = (float)val;
                     else
                         {
                             writeLine("ERROR: Invalid park pressure\r\n");

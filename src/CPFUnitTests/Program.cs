@@ -45,7 +45,7 @@ namespace CPFUnitTests
 
 
 			// mimic TestTool Main 
-			MFUnitTest.TestManager.RunTest(typeof(UnitTest_BoschPTH));
+			MFUnitTest.TestManager.RunTest(typeof(Development.UnitTest_BoschPTH));
 			// While this is true the console loop below always runs after the sensor test.
 			bool mimicHWTestTool = true;
 			if (!mimicHWTestTool) return;
