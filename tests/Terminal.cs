@@ -18,14 +18,34 @@ namespace CPFUnitTests.Tests
     {
         readonly StringBuilder output = new StringBuilder();
         public CpfConsole Console;
+        static Terminal current;
+        static readonly StringBuilder debug = new StringBuilder();
 
-        /// <summary>Wires a new terminal to COM4 and starts a console on it.</summary>
+        /// <summary>Everything Debug.Print wrote since the first terminal started (the runner's pass/fail lines among it).</summary>
+        public static string DebugOutput { get { lock (debug) return debug.ToString(); } }
+
+        /// <summary>Wires a new terminal to COM4 and starts a console on it; the engineering log's
+        /// console lines go to it, as Program joins them.</summary>
         public static Terminal Start()
         {
+            if (current == null) System.Console.SetError(System.IO.TextWriter.Synchronized(new System.IO.StringWriter(debug)));
+            else HWModules.EngrLogger.SendConsoleLine -= current.Console.SendLine;
             Terminal t = new Terminal();
             Board.Attach("COM4", t);
             t.Console = new CpfConsole(new SerialPort("COM4", 115200, Parity.None, 8, StopBits.One));
+            HWModules.EngrLogger.SendConsoleLine += t.Console.SendLine;
+            current = t;
             return t;
+        }
+
+        /// <summary>Types a command that runs long and serves the console on a background thread; the test waits for lines with WaitFor.</summary>
+        public void RunInBackground(string command)
+        {
+            Clear();
+            Type(command + "\r");
+            Thread serve = new Thread(() => { while (true) { Console.readUntilLN(); Thread.Sleep(5); } });
+            serve.IsBackground = true;
+            serve.Start();
         }
 
         protected override void Received(byte[] data, int offset, int count)
