@@ -1630,7 +1630,7 @@ namespace CPFUnitTests
                     case UT.SurfaceOps:
                         {
                             writeLine("Running SurfaceOps Unit Test\r\n");
-                            TestManager.RunTest(typeof(SurfaceOpsUnitTests), "TestSurfaceOps");
+                            TestManager.RunTest(typeof(SurfaceOpsUnitTests), "TestSurfaceOpsFileTransfer");
                             break;
                         }
                     case UT.DualLead:
