@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using CPF;
+using CPF.Surface_States;
+using SWModules;
+using Xunit;
+
+namespace CPFUnitTests.Tests
+{
+    public class SurfaceOpsTests
+    {
+        static readonly Terminal term = Terminal.Start();
+
+        /// <summary>Runs body with the state variables it changes put back afterwards.</summary>
+        static void WithSV(Action body)
+        {
+            CPFStates current = SV.CurrentState;
+            int maxProfiles = SV.MaxProfiles;
+            bool go = SV.SurfaceOpsGo, manual = SV.ManualProfileMode;
+            try { SV.CurrentState = CPFStates.Surface; body(); }
+            finally
+            {
+                SV.CurrentState = current; SV.MaxProfiles = maxProfiles;
+                SV.SurfaceOpsGo = go; SV.ManualProfileMode = manual;
+                SV.MissionStartTime = DateTime.Now; SV.MissionTimedOut = false;
+            }
+        }
+
+        [Fact]
+        public void SurfaceEventsLeaveOnlyWhenDoneAndStarted()
+        {
+            WithSV(() =>
+            {
+                SurfaceOps so = new SurfaceOps("SO events");
+                SV.SurfaceOpsGo = true; SV.ManualProfileMode = false; SV.MaxProfiles = 10;
+                so.CurrentAction = (int)SurfaceOps.actions.APSetup3;
+                Assert.Equal(CPFStates.Surface, so.checkEvents());
+                so.CurrentAction = (int)SurfaceOps.actions.Done;
+                Assert.Equal(CPFStates.IDLE, so.checkEvents());
+                SV.ManualProfileMode = true;
+                Assert.Equal(CPFStates.Surface, so.checkEvents());
+                SV.ManualProfileMode = false; SV.SurfaceOpsGo = false;
+                Assert.Equal(CPFStates.Surface, so.checkEvents());
+                SV.MaxProfiles = 0;
+                Assert.Equal(CPFStates.HaltProfiling, so.checkEvents());
+            });
+        }
+
+        [Fact]
+        public void MissionTimeoutHaltsSurfaceOpsAtOnce()
+        {
+            WithSV(() =>
+            {
+                SurfaceOps so = new SurfaceOps("SO global");
+                SV.MissionStartTime = DateTime.Now - new TimeSpan(2, 0, 0, 0);
+                SV.MissionTimedOut = false;
+                Assert.Equal(CPFStates.HaltProfiling, so.checkEvents());
+                Assert.True(SV.MissionTimedOut);
+            });
+        }
+
+        [Fact]
+        public void SurfaceTimeoutHaltsProfilingAndLogsTheExit()
+        {
+            TimeSpan saved = SurfaceOps.StateTimeout;
+            WithSV(() =>
+            {
+                SurfaceOps so = new SurfaceOps("SO timeout");
+                SurfaceOps.StateTimeout = TimeSpan.Zero;
+                Assert.Equal(CPFStates.HaltProfiling, so.checkEvents());
+            });
+            SurfaceOps.StateTimeout = saved;
+            Assert.Contains("SO timeout: exit in GPSFix, timed out", Terminal.DebugOutput);
+        }
+
+        [Fact]
+        public void MissionDocumentHoldsTheParkEntry()
+        {
+            Mission.createStandardMission(85f, 2, 6, 0);
+            Mission.documentMission();
+            string doc = File.ReadAllText(Mission.DocumentFileName);
+            Assert.Contains("Descend,0,85,02:06:00", doc);
+            Assert.Contains("Descend,1,0,00:00:00", doc);
+            Assert.Contains("Message,STATUS,", doc);
+        }
+    }
+}
