@@ -126,9 +126,12 @@ namespace Stubs
         {
             Attach("COM4", new StreamDevice(System.Console.OpenStandardInput(), System.Console.OpenStandardOutput()));
             AddI2C(6, Bme280.Address, new Bme280());
-            AddI2C(6, 0x20, new Pca9555());
+            AddI2C(6, 0x20, new Pca9555 { ExternalInputs = 0x0001 }); // bit 0: pump supply fault line, pulled high
             AddI2C(6, 0x21, new Pca9555());
             AddI2C(6, LheMcu.Address, new LheMcu());
+            AddI2C(6, 110, new Ltc2946(() => ((Pca9555)FindI2C(6, 0x21)).Output(7), 0.05, 1.9)); // pump supply: Pump_15V
+            AddI2C(6, 111, new Ltc2946(() => Powered(4), 0.15, 0.6));                            // battery bus: channel 4 (BAT)
+            for (int s = 0; s < 4; s++) AddI2C(s, SbsBattery.Address, new SbsBattery(0.55 + 0.1 * s, 1001 + s));
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
@@ -152,6 +155,8 @@ namespace Stubs
         }
 
         public static void AddI2C(int onSlot, int address, I2CSlave device) { lock (i2c) i2c[onSlot << 8 | address] = device; }
+
+        public static I2CSlave FindI2C(int onSlot, int address) { lock (i2c) { I2CSlave d; return i2c.TryGetValue(onSlot << 8 | address, out d) ? d : null; } }
 
         public static I2CSlave FindI2C(int address)
         {
