@@ -132,6 +132,7 @@ namespace Stubs
             AddI2C(6, 110, new Ltc2946(() => ((Pca9555)FindI2C(6, 0x21)).Output(7), 0.05, 1.9)); // pump supply: Pump_15V
             AddI2C(6, 111, new Ltc2946(() => Powered(4), 0.15, 0.6));                            // battery bus: channel 4 (BAT)
             for (int s = 0; s < 4; s++) AddI2C(s, SbsBattery.Address, new SbsBattery(0.55 + 0.1 * s, 1001 + s));
+            Attach("COM6", new MultiSensorController());
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
