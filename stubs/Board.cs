@@ -129,6 +129,10 @@ namespace Stubs
             AddI2C(6, 0x20, new Pca9555());
             AddI2C(6, 0x21, new Pca9555());
             AddI2C(6, LheMcu.Address, new LheMcu());
+            for (int i = 0; i < 6; i++) AddI2C(Xr20m1170.Slot, Xr20m1170.BaseAddress + i, new Xr20m1170("COM" + (7 + i)));
+            Attach("COM7", new Optode4330());
+            Attach("COM8", new Ocr504());
+            Attach("COM9", new EcoFlbb());
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
