@@ -21,7 +21,7 @@ namespace Stubs
         {
             if (c != '\x03') return false;
             CommandMode = true;
-            Send(Header + " command mode\r\n");
+            Send("S/N " + Serial.ToString("D4") + " command mode\r\n");
             return true;
         }
 

@@ -24,7 +24,7 @@ namespace Stubs
                 case "do sample": Send(Measurement() + "\r\n"); break;
                 case "get all":
                     Send(Prefix("Product Name") + "Optode\r\n" + Prefix("Serial Number") + Serial + "\r\n" +
-                         Prefix("Interval") + Interval.ToString("E6") + "\r\n" + Prefix("Salinity") + Salinity.ToString("E6") + "\r\n" +
+                         Prefix("Interval") + Interval.ToString("0.000000E+00") + "\r\n" + Prefix("Salinity") + Salinity.ToString("0.000000E+00") + "\r\n" +
                          Prefix("Samples Taken") + SamplesTaken + "\r\n");
                     break;
                 case "start": Running = true; Send("#\r\n"); break;
@@ -33,14 +33,14 @@ namespace Stubs
             }
         }
 
-        /// <summary>Oxygen swings around 250 uM and temperature around 12 C; saturation follows
+        /// <summary>Oxygen swings around 300 uM and temperature around 12 C; saturation follows
         /// from a quadratic fit of oxygen solubility in fresh water.</summary>
         string Measurement()
         {
             SamplesTaken++;
             double minutes = (DateTime.Now - started).TotalMinutes;
             double temp = 12 + 0.5 * Math.Sin(minutes * 2);
-            double o2 = 250 + 10 * Math.Sin(minutes * 3 + SamplesTaken);
+            double o2 = 300 + 10 * Math.Sin(minutes * 3 + SamplesTaken);
             double saturation = 100 * o2 / (457.0 - 12.15 * temp + 0.175 * temp * temp);
             return Prefix("MEASUREMENT") + "O2Concentration[uM]\t" + o2.ToString("F3") + "\tAirSaturation[%]\t" +
                    saturation.ToString("F3") + "\tTemperature[Deg.C]\t" + temp.ToString("F3");
