@@ -61,7 +61,7 @@ namespace HWModules
         /// <summary>
         /// The LCR value for the frame format: word length 5..8 in bits 0-1, stop bits, parity.
         /// </summary>
-        public static byte lineControl(int dataBits, Parity parity, StopBits stopBits)
+        private static byte lineControl(int dataBits, Parity parity, StopBits stopBits)
         {
             int lcr = (dataBits - 5) & 0x03;
             if (stopBits == StopBits.Two || stopBits == StopBits.OnePointFive) lcr |= LcrStop2;
