@@ -133,6 +133,10 @@ namespace Stubs
             AddI2C(6, 111, new Ltc2946(() => Powered(4), 0.15, 0.6));                            // battery bus: channel 4 (BAT)
             for (int s = 0; s < 4; s++) AddI2C(s, SbsBattery.Address, new SbsBattery(0.55 + 0.1 * s, 1001 + s));
             Attach("COM6", new MultiSensorController());
+            for (int i = 0; i < 6; i++) AddI2C(Xr20m1170.Slot, Xr20m1170.BaseAddress + i, new Xr20m1170("COM" + (7 + i)));
+            Attach("COM7", new Optode4330());
+            Attach("COM8", new Ocr504());
+            Attach("COM9", new EcoFlbb());
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
