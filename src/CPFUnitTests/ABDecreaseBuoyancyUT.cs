@@ -86,7 +86,7 @@ namespace CPFUnitTests
             Thread.Sleep( 1000 );
             motherboard.EnableChannelPower( ( int ) MotherBoard.ChannelNames.EnergyMonitorPump );
             Thread.Sleep( 1000 );
-            motherboard.EnableChannelPower( ( int ) MotherBoard.ChannelNames.CTD1Power );
+            motherboard.EnableChannelPower( ( int ) MotherBoard.ChannelNames.CTD );
             Thread.Sleep( 1000 );
             LheBoard lheBoard = LheBoard.Instance;
             lheBoard.EnablePumpPower( true );
