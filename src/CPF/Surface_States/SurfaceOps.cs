@@ -189,7 +189,8 @@ namespace CPF.Surface_States
         }
 
         /// <summary>
-        /// Asks every instrument for a sample on one cycle, logs what came back on the next.
+        /// Asks every instrument for a sample on one cycle; on the next, handles the replies and
+        /// logs the readings in the science log.
         /// </summary>
         private void sampleScience(bool late)
         {
@@ -202,8 +203,16 @@ namespace CPF.Surface_States
             }
             else
             {
+                MessageQueue.Instance.processQ(MessageQueue.MaxLimit);
                 SV.Pressure = CTD1.Instance.lpfResults.RawPressure;
+                Optode1 o = Optode1.Instance;
+                Radiometer1 r = Radiometer1.Instance;
+                FLBB1 f = FLBB1.Instance;
                 _sb.Clear().Append("Surface sample ").Append(_step / 2 + 1).Append(",P,").Append(SV.Pressure.ToString("F2"));
+                _sb.Append(",O2,").Append(o.O2Concentration.ToString("F3")).Append(",O2 T,").Append(o.Temperature.ToString("F3"));
+                _sb.Append(",OCR");
+                for (int i = 0; i < r.Counts.Length; i++) _sb.Append(',').Append(r.Counts[i]);
+                _sb.Append(",Chl,").Append(f.ChlCounts).Append(",Bb,").Append(f.BbCounts);
                 SciLogger.writeLogLine(_sb.ToString());
                 EngrLogger.Comment(_sb.ToString());
             }
