@@ -129,6 +129,8 @@ namespace Stubs
             AddI2C(6, 0x20, new Pca9555());
             AddI2C(6, 0x21, new Pca9555());
             AddI2C(6, LheMcu.Address, new LheMcu());
+            Attach("COM1", new Sbe41());
+            Attach("COM5", new UbloxGps());
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }

@@ -122,7 +122,7 @@ namespace CPFUnitTests
                 // samples repeat and should raise the stuck-pressure count.
                 if (pressureDBL > .5) pressureDBL = 1.23;
                 Array.Clear(buffer, 0, buffer.Length);
-                buffer = System.Text.Encoding.UTF8.GetBytes(pressureDBL.ToString("d2"));
+                buffer = System.Text.Encoding.UTF8.GetBytes(pressureDBL.ToString("F2"));
                 // Copies only 4 bytes and throws if the formatted text is shorter than that.
                 Array.Copy(buffer, QElement.byteArray, 4);
                 QElement.errorCode = 0;
@@ -132,7 +132,7 @@ namespace CPFUnitTests
                 ctd1.processMessage(QElement);
                 // Prints the stuck-pressure and power-cycle counts after each sample, so the point
                 // where a stuck reading triggers a power cycle can be seen.
-                Microsoft.SPOT.Debug.Print(k + "\tPressure:\t" + pressureDBL.ToString("d3") + "\tStuck pressure count:\t" + ctd1.getStuckPressureCount() + "\tPower cycle count:\t" + ctd1.powerCycleCount);
+                Microsoft.SPOT.Debug.Print(k + "\tPressure:\t" + pressureDBL.ToString("F3") + "\tStuck pressure count:\t" + ctd1.getStuckPressureCount() + "\tPower cycle count:\t" + ctd1.powerCycleCount);
                 System.Threading.Thread.Sleep(100);
             }
 

@@ -5,13 +5,16 @@ using System.Text;
 namespace HWModules
 {
     /// <summary>
-    /// The Bluetooth console link on COM4.
+    /// The Bluetooth console link on COM4 (power channel 3), shared with the maintenance console.
     /// </summary>
     public class BTConsole
     {
         private static BTConsole _instance;
         private static readonly object _lock = new object();
         private SerialPort _port;
+
+        public const string PortName = "COM4";
+        public const int BaudRate = 115200;
 
         public static BTConsole Instance
         {
@@ -27,8 +30,24 @@ namespace HWModules
 
         public bool IsOpen { get { return _port != null && _port.IsOpen; } }
 
-        public void powerUp() { throw new NotImplementedException("issue 5"); }
-        public void init() { throw new NotImplementedException("issue 5"); }
+        public void powerUp()
+        {
+            MotherBoard.Instance.EnableChannelPower(MotherBoard.ChannelNames.BtConsole);
+        }
+
+        /// <summary>
+        /// (Re)opens COM4 at 115200 8N1 for sending; from then on EngrLogger.BTSendLine lines go
+        /// out on the link. Nothing is read here: the console reads the link.
+        /// </summary>
+        public void init()
+        {
+            lock (_lock)
+            {
+                if (_port != null && _port.IsOpen) _port.Close();
+                _port = new SerialPort(PortName, BaudRate, Parity.None, 8, StopBits.One);
+                _port.Open();
+            }
+        }
 
         public void writeLine(StringBuilder line)
         {
