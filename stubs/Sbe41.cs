@@ -1,6 +1,6 @@
-// Stand-in for the Sea-Bird SBE 41CP CTD on COM1 in command mode: echoes what it is sent and, on
-// each carriage return, answers the command from its own state (a float going slowly up and down
-// through a water column), then gives its "S>" prompt. Silent while power channel 1 is off.
+// Stand-in for the Sea-Bird SBE 41CP CTD on COM1 in command mode: on each carriage return it
+// answers the command typed since the last one from its own state (a float going slowly up and
+// down through a water column), then gives its "S>" prompt. Silent while power channel 1 is off.
 using System;
 using System.Globalization;
 using System.Text;
@@ -43,8 +43,8 @@ namespace Stubs
                     command.Clear();
                     Send("\r\n" + answer + "S>");
                 }
-                else if (b == 8 && command.Length > 0) { command.Length--; Send(new[] { b }); }
-                else if (b >= 32 && b < 127) { command.Append((char)b); Send(new[] { b }); }
+                else if (b == 8 && command.Length > 0) command.Length--;
+                else if (b >= 32 && b < 127) command.Append((char)b);
             }
         }
 
