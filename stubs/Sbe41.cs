@@ -11,7 +11,7 @@ namespace Stubs
     {
         public const int PowerChannel = 1, SerialNumber = 4127;
         /// <summary>Depth cycle: mid pressure, swing (dbar) and period (s).</summary>
-        public double MidPressure = 30, Swing = 25, PeriodSeconds = 900;
+        const double MidPressure = 30, Swing = 25, PeriodSeconds = 900;
 
         readonly DateTime started = DateTime.Now;
         readonly StringBuilder command = new StringBuilder();

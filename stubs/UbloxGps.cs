@@ -11,7 +11,7 @@ namespace Stubs
     {
         public const int PowerChannel = 15;
         /// <summary>Start position (degrees) and drift (degrees per hour).</summary>
-        public double Latitude = 36.80205, Longitude = -121.79278, DriftPerHour = 0.004;
+        const double Latitude = 36.80205, Longitude = -121.79278, DriftPerHour = 0.004;
 
         readonly DateTime started = DateTime.UtcNow;
         readonly StringBuilder received = new StringBuilder();
