@@ -137,6 +137,8 @@ namespace Stubs
             Attach("COM7", new Optode4330());
             Attach("COM8", new Ocr504());
             Attach("COM9", new EcoFlbb());
+            Attach("COM1", new Sbe41());
+            Attach("COM5", new UbloxGps());
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
