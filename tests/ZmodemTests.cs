@@ -40,9 +40,12 @@ namespace CPFUnitTests.Tests
             catch (IOException) { }
         }
 
-        static void Flip(byte[] data, ref long counted, long at)
+        /// <summary>True once a byte was flipped.</summary>
+        public bool Flipped;
+
+        void Flip(byte[] data, ref long counted, long at)
         {
-            if (at >= counted && at < counted + data.Length) data[at - counted] ^= 0x01;
+            if (at >= counted && at < counted + data.Length) { data[at - counted] ^= 0x01; Flipped = true; }
             counted += data.Length;
         }
 
@@ -74,12 +77,11 @@ namespace CPFUnitTests.Tests
             _peer = p;
         }
 
-        /// <summary>Waits for the peer to end and unhooks it; gives how many bytes went to it.</summary>
-        public long EndBridge()
+        /// <summary>Waits for the peer to end and unhooks it.</summary>
+        public void EndBridge()
         {
             Assert.True(_peer.WaitForExit(30000), "lrzsz did not end");
             _peer = null;
-            return _out;
         }
 
         public void Reset()
@@ -87,19 +89,20 @@ namespace CPFUnitTests.Tests
             lock (_text) _text.Clear();
             _out = _in = 0;
             CorruptOut = CorruptIn = -1;
+            Flipped = false;
         }
     }
 
     public class ZmodemTests
     {
+        static readonly string peerDir = Path.Combine(Path.GetTempPath(), "zmtests");
         static readonly LrzszLine line = new LrzszLine();
         static readonly CpfConsole console = Start();
-        static readonly string peerDir = Path.Combine(Path.GetTempPath(), "zmtests");
 
         static CpfConsole Start()
         {
             Board.Attach("COM4", line);
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zmtests"));
+            Directory.CreateDirectory(peerDir);
             return new CpfConsole(new SerialPort("COM4", 115200, Parity.None, 8, StopBits.One));
         }
 
@@ -119,7 +122,7 @@ namespace CPFUnitTests.Tests
             Thread serve = new Thread(() => console.readUntilLN());
             serve.Start();
             // lrzsz starts once the console has taken the command line, as an operator starts it.
-            while (!line.Text.Contains(command + "\r")) Thread.Sleep(5);
+            for (int i = 0; i < 1000 && !line.Text.Contains(command + "\r"); i++) Thread.Sleep(5);
             line.Bridge(program, args, peerDir);
             Assert.True(serve.Join(120000), "the console did not return: " + line.Text);
             line.EndBridge();
@@ -171,12 +174,14 @@ namespace CPFUnitTests.Tests
             File.Delete(Path.Combine(peerDir, "zmtest_bad.bin"));
             line.CorruptOut = 5000;
             Assert.Contains("Result code: 1", Transfer("sz zmtest_bad.bin", "rz", "-y"));
+            Assert.True(line.Flipped);
             Assert.Equal(bin, File.ReadAllBytes(Path.Combine(peerDir, "zmtest_bad.bin")));
 
             line.Reset();
             File.Delete("/SD/zmtest_bad.bin");
             line.CorruptIn = 5000;
             Transfer("rz", "sz", "-o zmtest_bad.bin");
+            Assert.True(line.Flipped);
             Assert.Equal(bin, File.ReadAllBytes("/SD/zmtest_bad.bin"));
         }
     }

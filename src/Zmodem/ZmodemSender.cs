@@ -78,7 +78,8 @@ namespace Zmodem
                         _state = State.SendFin;
                         return 0;
                     }
-                    if (t == ZmodemLink.ZRINIT || t == ZmodemLink.ZNAK) return Retry(State.SendFile);
+                    // A second ZRINIT answers an earlier ZRQINIT, not the ZFILE: wait on for the reply to it.
+                    if (t == ZmodemLink.ZNAK) return Retry(State.SendFile);
                     return Unexpected(t, State.SendFile);
 
                 case State.StartData:
