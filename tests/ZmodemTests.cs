@@ -58,6 +58,7 @@ namespace CPFUnitTests.Tests
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
             Process p = Process.Start(info);
+            _peer = p;
             p.ErrorDataReceived += delegate { };
             p.BeginErrorReadLine();
             Thread pump = new Thread(() =>
@@ -74,7 +75,6 @@ namespace CPFUnitTests.Tests
             });
             pump.IsBackground = true;
             pump.Start();
-            _peer = p;
         }
 
         /// <summary>Waits for the peer to end and unhooks it.</summary>
