@@ -129,6 +129,7 @@ namespace Stubs
             AddI2C(6, 0x20, new Pca9555());
             AddI2C(6, 0x21, new Pca9555());
             AddI2C(6, LheMcu.Address, new LheMcu());
+            Attach("COM3", new IridiumModem());
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
