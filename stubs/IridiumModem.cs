@@ -10,7 +10,7 @@ namespace Stubs
     {
         const int PowerChannel = 4;
         /// <summary>Seconds after power-up before the modem has found the network.</summary>
-        const int RegisterSeconds = 3;
+        const int RegisterSeconds = 1;
 
         readonly StringBuilder command = new StringBuilder();
         readonly object sync = new object();
