@@ -46,14 +46,21 @@ namespace CPFUnitTests.Tests
                 File.WriteAllBytes("/SD/data/cpf001.001.2019-3-7T19-22-37." + Extensions[i], content);
             }
 
-            string output = term.Run("ut rudics", 240);
-
-            Assert.Contains("PASSED: UnitTestIridiumRUDICS.TestIridium_BidirectionalTransfer", Terminal.DebugOutput);
-            Assert.Contains("PS004 Broadcasting: I am UNIT TEST #: 1", output);
-            foreach (string ext in Extensions)
+            try
             {
-                string name = "cpf001.001.2019-3-7T19-22-37." + ext;
-                Assert.Equal(File.ReadAllBytes("/SD/data/" + name), File.ReadAllBytes(Path.Combine(folder, name)));
+                string output = term.Run("ut rudics", 240);
+                Assert.Contains("PASSED: UnitTestIridiumRUDICS.TestIridium_BidirectionalTransfer", Terminal.DebugOutput);
+                Assert.Contains("PS004 Broadcasting: I am UNIT TEST #: 1", output);
+                foreach (string ext in Extensions)
+                {
+                    string name = "cpf001.001.2019-3-7T19-22-37." + ext;
+                    Assert.Equal(File.ReadAllBytes("/SD/data/" + name), File.ReadAllBytes(Path.Combine(folder, name)));
+                }
+            }
+            finally
+            {
+                // A transfer that failed mid-call leaves the call up; hang up for the other tests.
+                if (IridiumModem1.Instance.DataMode) new IridiumPosixSession(IridiumModem1.Instance).Disconnect();
             }
         }
 
