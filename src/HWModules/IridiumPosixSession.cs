@@ -92,10 +92,12 @@ namespace HWModules
         }
 
         /// <summary>
-        /// Ends the shell; the server then drops the call.
+        /// Ends the shell; the server then drops the call. The command waits for the prompt, as
+        /// anything typed before it (while rz still reads) would be lost.
         /// </summary>
         public void Logout()
         {
+            waitFor(CommandPrompt, LogoutTimeoutMs);
             writeLine("logout");
             waitFor(NoCarrier, LogoutTimeoutMs);
         }
