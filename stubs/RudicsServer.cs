@@ -18,7 +18,7 @@ namespace Stubs
         /// <summary>Tests set this to have the server drop the call instead of asking for the login.</summary>
         public static bool HangUpBeforeLogin;
 
-        public static string Folder
+        static string Folder
         {
             get { return Environment.GetEnvironmentVariable("RUDICS_SERVER_DIR") ?? Path.Combine(Path.GetTempPath(), "rudics-server"); }
         }
