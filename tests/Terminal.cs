@@ -20,15 +20,17 @@ namespace CPFUnitTests.Tests
         public CpfConsole Console;
         static Terminal current;
         static readonly StringBuilder debug = new StringBuilder();
+        // A synchronized writer locks itself while it writes.
+        static readonly System.IO.TextWriter debugWriter = System.IO.TextWriter.Synchronized(new System.IO.StringWriter(debug));
 
         /// <summary>Everything Debug.Print wrote since the first terminal started (the runner's pass/fail lines among it).</summary>
-        public static string DebugOutput { get { lock (debug) return debug.ToString(); } }
+        public static string DebugOutput { get { lock (debugWriter) return debug.ToString(); } }
 
         /// <summary>Wires a new terminal to COM4 and starts a console on it; the engineering log's
         /// console lines go to it, as Program joins them.</summary>
         public static Terminal Start()
         {
-            if (current == null) System.Console.SetError(System.IO.TextWriter.Synchronized(new System.IO.StringWriter(debug)));
+            if (current == null) System.Console.SetError(debugWriter);
             else HWModules.EngrLogger.SendConsoleLine -= current.Console.SendLine;
             Terminal t = new Terminal();
             Board.Attach("COM4", t);
