@@ -139,6 +139,7 @@ namespace Stubs
             Attach("COM9", new EcoFlbb());
             Attach("COM1", new Sbe41());
             Attach("COM5", new UbloxGps());
+            Attach("COM3", new IridiumModem());
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
