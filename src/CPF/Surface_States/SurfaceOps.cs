@@ -44,7 +44,7 @@ namespace CPF.Surface_States
         /// <summary>
         /// Longest time one action waits for its device.
         /// </summary>
-        public static TimeSpan ActionTimeout = new TimeSpan(0, 0, 60);
+        public static TimeSpan ActionTimeout = new TimeSpan(0, 2, 0);
 
         /// <summary>
         /// Samples logged at the surface per profile.
@@ -52,11 +52,12 @@ namespace CPF.Surface_States
         public const int SurfaceSamples = 3;
 
         /// <summary>
-        /// RUDICS dial string and login of the shore server.
+        /// RUDICS dial string and login of the shore server (the password a placeholder, as in
+        /// the RUDICS unit test).
         /// </summary>
         public static string RudicsNumber = "00881600000100";
         public static string RudicsUser = "cpfloat";
-        public static string RudicsPassword = "cpfloat";
+        public static string RudicsPassword = "<password>";
 
         private TimeSpan _stateStart;
         private TimeSpan _actionStart;
@@ -71,8 +72,8 @@ namespace CPF.Surface_States
         public override int doStateEntryActions()
         {
             _stateStart = Utility.GetMachineTime();
-            startAction(actions.GPSFix);
             EngrLogger.Comment(stateName + ": entry, profile " + _profiles + " of " + SV.MaxProfiles);
+            startAction(actions.GPSFix);
             return CurrentAction;
         }
 
@@ -289,6 +290,8 @@ namespace CPF.Surface_States
                 EngrLogger.Comment("[ERROR] RUDICS login failed: " + r);
             else
             {
+                // The server answers a broadcast with its prompt, which each transfer waits for.
+                session.Broadcast("CPF surfaced, profile " + _profiles + ", sending " + files.Count + " files");
                 for (int i = 0; i < files.Count; i++)
                 {
                     string file = (string)files[i];
@@ -300,6 +303,12 @@ namespace CPF.Surface_States
                 session.Logout();
             }
             session.Disconnect();
+            IridiumModem1 modem = IridiumModem1.Instance;
+            while (modem.waitForResponse(NAL_A3LAR.commands.NOCONNECT) == 0)
+            {
+                MessageQueue.Instance.processQ();
+                Thread.Sleep(50);
+            }
             EngrLogger.Comment("Uploaded " + sent + " of " + files.Count + " files");
             startAction(actions.APSetup1);
         }
