@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using CPF;
 using CPF.Surface_States;
+using HWModules;
 using SWModules;
 using Xunit;
 
@@ -24,6 +25,42 @@ namespace CPFUnitTests.Tests
                 SV.SurfaceOpsGo = go; SV.ManualProfileMode = manual;
                 SV.MissionStartTime = DateTime.Now; SV.MissionTimedOut = false;
             }
+        }
+
+        [Fact]
+        public void UtSurfaceOpsRunsToTheNextProfileSetup()
+        {
+            Environment.SetEnvironmentVariable("RUDICS_PASSWORD", SurfaceOps.RudicsPassword);
+            term.RunInBackground("ut surfaceops");
+            string o = term.WaitFor("Surface action APSetup3", 240);
+            Assert.Contains("GPS fix ", o);
+            Assert.Contains("Surface sample 3,P,", o);
+            Assert.Contains("SBD status message sent", o);
+            Assert.Matches(@"Uploaded (\d+) of \1 files", o);
+            for (int i = 0; i < 100 && !Terminal.DebugOutput.Contains("SurfaceOpsUnitTests.TestSurfaceOpsFileTransfer"); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Contains("PASSED: SurfaceOpsUnitTests.TestSurfaceOpsFileTransfer", Terminal.DebugOutput);
+        }
+
+        [Fact]
+        public void SilentGpsIsLeftAfterTheActionTimeout()
+        {
+            TimeSpan saved = SurfaceOps.ActionTimeout;
+            bool powered = MotherBoard.Instance.QueryChannelPower((int)MotherBoard.ChannelNames.GPS1Power);
+            MotherBoard.Instance.DisableChannelPower(MotherBoard.ChannelNames.GPS1Power);
+            try
+            {
+                SurfaceOps.ActionTimeout = TimeSpan.Zero;
+                SurfaceOps so = new SurfaceOps("SO silent GPS");
+                so.doStateEntryActions();
+                Assert.Equal((int)SurfaceOps.actions.SampleScience, so.doStateActions());
+            }
+            finally
+            {
+                SurfaceOps.ActionTimeout = saved;
+                if (powered) MotherBoard.Instance.EnableChannelPower(MotherBoard.ChannelNames.GPS1Power);
+            }
+            Assert.Contains("[ERROR] No GPS fix", Terminal.DebugOutput);
         }
 
         [Fact]
