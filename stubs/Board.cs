@@ -129,6 +129,9 @@ namespace Stubs
             AddI2C(6, 0x20, new Pca9555());
             AddI2C(6, 0x21, new Pca9555());
             AddI2C(6, LheMcu.Address, new LheMcu());
+            Attach("COM2", new ElmoDrive());
+            AddI2C(6, StringPotAdc.Address, new StringPotAdc());
+            MotorizedValve.Install();
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
@@ -152,6 +155,8 @@ namespace Stubs
         }
 
         public static void AddI2C(int onSlot, int address, I2CSlave device) { lock (i2c) i2c[onSlot << 8 | address] = device; }
+
+        public static I2CSlave I2C(int onSlot, int address) { lock (i2c) { I2CSlave d; return i2c.TryGetValue(onSlot << 8 | address, out d) ? d : null; } }
 
         public static I2CSlave FindI2C(int address)
         {

@@ -23,5 +23,12 @@ namespace HWModules
         /// </summary>
         public static double SOSetBellowsPosition = 155.0;
         public static int SOSetBellowsJV = 200000;
+
+        /// <summary>
+        /// String pot calibration: bellows position (mm) = signed ADC code / StringPotInverseSlope
+        /// (counts per mm) + StringPotIntercept (mm).
+        /// </summary>
+        public static double StringPotInverseSlope = 5368709;
+        public static double StringPotIntercept = -20.0;
     }
 }

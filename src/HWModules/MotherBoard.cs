@@ -38,6 +38,14 @@ namespace HWModules
         public const int Rail5VPin = 90;
         public const int Rail12VPin = 91;
         public const int DebugLEDPin = 92;
+        /// <summary>
+        /// The motorized valve: two drive lines (open, close) and two status inputs, both active
+        /// low, so a pulled-up high level means not ready / not opened.
+        /// </summary>
+        public const int MVOpenPin = 93;
+        public const int MVClosePin = 94;
+        public const int MVReadyPin = 95;
+        public const int MVOpenedPin = 96;
 
         private static MotherBoard _instance;
         private static readonly object _lock = new object();
@@ -45,6 +53,10 @@ namespace HWModules
         private readonly OutputPort _rail5V;
         private readonly OutputPort _rail12V;
         private readonly OutputPort _debugLED;
+        private readonly OutputPort _mvOpen;
+        private readonly OutputPort _mvClose;
+        private readonly InputPort _mvReady;
+        private readonly InputPort _mvOpened;
 
         private MotherBoard()
         {
@@ -53,6 +65,10 @@ namespace HWModules
             _rail5V = new OutputPort((Cpu.Pin)Rail5VPin, false);
             _rail12V = new OutputPort((Cpu.Pin)Rail12VPin, false);
             _debugLED = new OutputPort((Cpu.Pin)DebugLEDPin, false);
+            _mvOpen = new OutputPort((Cpu.Pin)MVOpenPin, false);
+            _mvClose = new OutputPort((Cpu.Pin)MVClosePin, false);
+            _mvReady = new InputPort((Cpu.Pin)MVReadyPin, false, InputPort.ResistorMode.PullUp);
+            _mvOpened = new InputPort((Cpu.Pin)MVOpenedPin, false, InputPort.ResistorMode.PullUp);
         }
 
         public static MotherBoard Instance
@@ -80,10 +96,30 @@ namespace HWModules
 
         public void ToggleDebugLED() { _debugLED.Write(!_debugLED.Read()); }
 
-        public void openMV() { throw new NotImplementedException("issue 6"); }
-        public void closeMV() { throw new NotImplementedException("issue 6"); }
-        public bool getMVReadyStatus() { throw new NotImplementedException("issue 6"); }
-        public bool getMVOpenedStatus() { throw new NotImplementedException("issue 6"); }
+        /// <summary>
+        /// Drives the valve open; the close line is released first so the two never fight.
+        /// </summary>
+        public void openMV()
+        {
+            _mvClose.Write(false);
+            _mvOpen.Write(true);
+        }
+
+        public void closeMV()
+        {
+            _mvOpen.Write(false);
+            _mvClose.Write(true);
+        }
+
+        /// <summary>
+        /// Level of the ready input: false (low) when the valve is powered and not moving.
+        /// </summary>
+        public bool getMVReadyStatus() { return _mvReady.Read(); }
+
+        /// <summary>
+        /// Level of the opened input: false (low) when the valve is fully open.
+        /// </summary>
+        public bool getMVOpenedStatus() { return _mvOpened.Read(); }
 
         private OutputPort port(int channel)
         {
