@@ -16,10 +16,13 @@ namespace Stubs
         /// <summary>0 closed, 1 open.</summary>
         static double opening;
         static DateTime last = DateTime.Now;
+        /// <summary>Moves the valve along in real time, as the drive pins change whenever the firmware writes them.</summary>
+        static System.Threading.Timer travel;
 
-        /// <summary>Drives the two status inputs, passing other pins on to any earlier override.</summary>
+        /// <summary>Drives the two status inputs, passing other pins on to any earlier override; starts the travel.</summary>
         public static void Install()
         {
+            travel = new System.Threading.Timer(_ => { lock (sync) Advance(); }, null, 0, 20);
             Func<int, bool?> before = Pins.InputOverride;
             Pins.InputOverride = pin =>
                 pin == ReadyPin ? !Ready() : pin == OpenedPin ? !Opened() : before == null ? null : before(pin);
