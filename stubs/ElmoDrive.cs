@@ -30,7 +30,7 @@ namespace Stubs
         {
             get
             {
-                Pca9555 lhe = Board.I2C(LheSlot, LheAddress) as Pca9555;
+                Pca9555 lhe = Board.FindI2C(LheSlot, LheAddress) as Pca9555;
                 return Board.Powered(PowerChannel) && lhe != null && lhe.Output(PumpPowerBit);
             }
         }
