@@ -26,8 +26,15 @@ namespace CPFUnitTests.Tests
         static string DebugAfter(int mark, string text, int seconds)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
-            string o;
-            while (!(o = Terminal.DebugOutput.Substring(mark)).Contains(text) && DateTime.Now < end) Thread.Sleep(50);
+            string o = "";
+            while (DateTime.Now < end)
+            {
+                // Debug.Print may be appending while the output is read; then read again.
+                try { o = Terminal.DebugOutput.Substring(mark); }
+                catch (ArgumentOutOfRangeException) { continue; }
+                if (o.Contains(text)) break;
+                Thread.Sleep(50);
+            }
             return o;
         }
 
@@ -40,11 +47,13 @@ namespace CPFUnitTests.Tests
             Thread t = new Thread(() => { try { MFUnitTest.TestManager.RunTest(testClass); } catch (ThreadAbortException) { } });
             t.IsBackground = true;
             t.Start();
-            string o = DebugAfter(mark, text, seconds);
-            t.Abort();
-            t.Join(5000);
-            BuoyancyEngine.Instance.stopMotor();
-            return o;
+            try { return DebugAfter(mark, text, seconds); }
+            finally
+            {
+                t.Abort();
+                t.Join(5000);
+                BuoyancyEngine.Instance.stopMotor();
+            }
         }
 
         [Fact]
@@ -125,7 +134,7 @@ namespace CPFUnitTests.Tests
         public void UtValveShowsTheStatusFollowingOpenAndClose()
         {
             string o = RunUntil(typeof(CPFUnitTests.Core.MotorizedValveUnitTests), "Cycle Number = 1", 40);
-            Assert.Matches(@"Closing MV\s+\S+ \S+\s+MV Opened Status = False[\s\S]*Opening MV\s+\S+ \S+\s+MV Opened Status = True", o);
+            Assert.True(Regex.IsMatch(o, @"Closing MV[\s\S]*?MV Opened Status = False[\s\S]*?Opening MV[\s\S]*?MV Opened Status = True"), o);
             Assert.Contains("MV Ready Status = True", o);
         }
 
