@@ -137,6 +137,8 @@ namespace Stubs
             Attach("COM7", new Optode4330());
             Attach("COM8", new Ocr504());
             Attach("COM9", new EcoFlbb());
+            Attach("COM1", new Sbe41());
+            Attach("COM5", new UbloxGps());
             Attach("COM2", new ElmoDrive());
             AddI2C(6, StringPotAdc.Address, new StringPotAdc());
             MotorizedValve.Install();
