@@ -40,11 +40,11 @@ namespace CPFUnitTests.Tests
 
         /// <summary>Runs a test class as ut does, on a thread of its own, until the text shows; then
         /// stops it (the class runs long or forever by design) and the motor.</summary>
-        static string RunUntil(Type testClass, string text, int seconds)
+        static string RunUntil(Type testClass, string text, int seconds, string method = null)
         {
             typeof(PumpMotorUnitTests).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             int mark = Terminal.DebugOutput.Length;
-            Thread t = new Thread(() => { try { MFUnitTest.TestManager.RunTest(testClass); } catch (ThreadAbortException) { } });
+            Thread t = new Thread(() => { try { if (method == null) MFUnitTest.TestManager.RunTest(testClass); else MFUnitTest.TestManager.RunTest(testClass, method); } catch (ThreadAbortException) { } });
             t.IsBackground = true;
             t.Start();
             try { return DebugAfter(mark, text, seconds); }
@@ -136,6 +136,23 @@ namespace CPFUnitTests.Tests
             string o = RunUntil(typeof(CPFUnitTests.Core.MotorizedValveUnitTests), "Cycle Number = 1", 40);
             Assert.True(Regex.IsMatch(o, @"Closing MV[\s\S]*?MV Opened Status = False[\s\S]*?Opening MV[\s\S]*?MV Opened Status = True"), o);
             Assert.Contains("MV Ready Status = True", o);
+        }
+
+        /// <summary>Each controller step logs its jog velocity, within the pump's limit, and the test
+        /// pumps the way its sign says.</summary>
+        [Fact]
+        public void UtDualleadRunsTheControllerOnCtdPressure()
+        {
+            // "...ing Buoyancy" ends the first step, whichever way it pumps.
+            string o = RunUntil(typeof(CPFUnitTests.UT_BuoyancyEngine.BEUnitTests), "ing Buoyancy", 60, "TestDualLeadController");
+            MatchCollection steps = Regex.Matches(o, @"Dual Lead Depth Controller(?:\t[^\t\r\n]*){6}\t(-?\d+)\s+\S+ \S+\s+(Increasing|Decreasing) Buoyancy");
+            Assert.True(steps.Count > 0, o);
+            foreach (Match m in steps)
+            {
+                int jv = int.Parse(m.Groups[1].Value);
+                Assert.InRange(jv, -102400, 102400);
+                Assert.Equal(jv >= 0 ? "Increasing" : "Decreasing", m.Groups[2].Value);
+            }
         }
 
         /// <summary>0x80000000 is 0 V, the intercept; a code of n counts per mm is n mm above it;
