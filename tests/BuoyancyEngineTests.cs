@@ -145,6 +145,9 @@ namespace CPFUnitTests.Tests
         {
             // "...ing Buoyancy" ends the first step, whichever way it pumps.
             string o = RunUntil(typeof(CPFUnitTests.UT_BuoyancyEngine.BEUnitTests), "ing Buoyancy", 60, "TestDualLeadController");
+            // The test class leaves the CTD sampling on a timer; stop it and handle what it queued.
+            CTD1.Instance.startCommandModeTimer(0);
+            MessageQueue.Instance.processQMaxLimit();
             MatchCollection steps = Regex.Matches(o, @"Dual Lead Depth Controller(?:\t[^\t\r\n]*){6}\t(-?\d+)\s+\S+ \S+\s+(Increasing|Decreasing) Buoyancy");
             Assert.True(steps.Count > 0, o);
             foreach (Match m in steps)
