@@ -119,8 +119,8 @@ namespace CPFUnitTests.Tests
         {
             string o = RunUntil(typeof(PumpMotorUnitTests), "VX: 40000", 60);
             Assert.Contains("Getting Acc/Deacc limits", o);
-            Assert.Matches(@"Sending Elmo read current limits\s+4\.760;\s+13\.500;", o);
-            Assert.Matches(@"BP: [\d.]+\tCPF V: [\d.]+\tCPF mAmps: \d+\tVX: 40000\tID: [\d.]+\tIQ: [\d.]+\tMF: 0\tMO: 1\tSO: 1", o);
+            Assert.True(Regex.IsMatch(o, @"Sending Elmo read current limits[\s\S]*?\n4\.760;\n[\s\S]*?13\.500;\n"), o);
+            Assert.True(Regex.IsMatch(o, @"BP: [\d.]+\tCPF V: [\d.]+\tCPF mAmps: \d+\tVX: 40000\tID: [\d.]+\tIQ: [\d.]+\tMF: 0\tMO: 1\tSO: 1"), o);
         }
 
         [Fact]
