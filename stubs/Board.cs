@@ -140,6 +140,9 @@ namespace Stubs
             Attach("COM1", new Sbe41());
             Attach("COM5", new UbloxGps());
             Attach("COM3", new IridiumModem());
+            Attach("COM2", new ElmoDrive());
+            AddI2C(6, StringPotAdc.Address, new StringPotAdc());
+            MotorizedValve.Install();
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
