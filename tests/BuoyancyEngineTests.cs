@@ -29,9 +29,7 @@ namespace CPFUnitTests.Tests
             string o = "";
             while (DateTime.Now < end)
             {
-                // Debug.Print may be appending while the output is read; then read again.
-                try { o = Terminal.DebugOutput.Substring(mark); }
-                catch (ArgumentOutOfRangeException) { continue; }
+                o = Terminal.DebugOutput.Substring(mark);
                 if (o.Contains(text)) break;
                 Thread.Sleep(50);
             }
