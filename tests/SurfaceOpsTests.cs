@@ -37,7 +37,7 @@ namespace CPFUnitTests.Tests
             Assert.Contains("Surface sample 3,P,", o);
             Assert.Contains("SBD status message sent", o);
             Assert.Matches(@"Uploaded (\d+) of \1 files", o);
-            for (int i = 0; i < 100 && !Terminal.DebugOutput.Contains("SurfaceOpsUnitTests.TestSurfaceOpsFileTransfer"); i++)
+            for (int i = 0; i < 100 && !Terminal.DebugOutput.Contains("ED: SurfaceOpsUnitTests.TestSurfaceOpsFileTransfer"); i++)
                 System.Threading.Thread.Sleep(100);
             Assert.Contains("PASSED: SurfaceOpsUnitTests.TestSurfaceOpsFileTransfer", Terminal.DebugOutput);
         }

@@ -32,6 +32,7 @@ namespace CPF.Surface_States
         {
             _stateStart = Utility.GetMachineTime();
             BuoyancyEngine be = BuoyancyEngine.Instance;
+            MotherBoard.Instance.EnableChannelPower(MotherBoard.ChannelNames.BellowsPosition);
             _position = be.getBellowsPositionStringPot(false);
             EngrLogger.Comment(stateName + ": entry, bellows " + _position.ToString("F2") + " mm");
             be.decreaseBuoyancy(MissionConfig.SOSetBellowsJV);

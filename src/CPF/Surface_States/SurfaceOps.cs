@@ -64,6 +64,7 @@ namespace CPF.Surface_States
         private int _step;
         private int _profiles;
         private int _sbdSent;
+        private int _o2Samples, _ocrFrames, _flbbSamples;
         private readonly StringBuilder _sb = new StringBuilder(256);
         private gpsUBlox.GPSPosition _position;
 
@@ -210,10 +211,17 @@ namespace CPF.Surface_States
                 Radiometer1 r = Radiometer1.Instance;
                 FLBB1 f = FLBB1.Instance;
                 _sb.Clear().Append("Surface sample ").Append(_step / 2 + 1).Append(",P,").Append(SV.Pressure.ToString("F2"));
-                _sb.Append(",O2,").Append(o.O2Concentration.ToString("F3")).Append(",O2 T,").Append(o.Temperature.ToString("F3"));
+                // An instrument that did not answer since the last sample gets "-", not old values.
+                if (o.SampleCount == _o2Samples) _sb.Append(",O2,-");
+                else _sb.Append(",O2,").Append(o.O2Concentration.ToString("F3")).Append(",O2 T,").Append(o.Temperature.ToString("F3"));
                 _sb.Append(",OCR");
-                for (int i = 0; i < r.Counts.Length; i++) _sb.Append(',').Append(r.Counts[i]);
-                _sb.Append(",Chl,").Append(f.ChlCounts).Append(",Bb,").Append(f.BbCounts);
+                if (r.FrameCount == _ocrFrames) _sb.Append(",-");
+                else for (int i = 0; i < r.Counts.Length; i++) _sb.Append(',').Append(r.Counts[i]);
+                if (f.SampleCount == _flbbSamples) _sb.Append(",Chl,-");
+                else _sb.Append(",Chl,").Append(f.ChlCounts).Append(",Bb,").Append(f.BbCounts);
+                _o2Samples = o.SampleCount;
+                _ocrFrames = r.FrameCount;
+                _flbbSamples = f.SampleCount;
                 SciLogger.writeLogLine(_sb.ToString());
                 EngrLogger.Comment(_sb.ToString());
             }
@@ -315,14 +323,15 @@ namespace CPF.Surface_States
 
         /// <summary>
         /// Moves the bellows to the surface set position before the descent; done when it is
-        /// within a millimetre or late.
+        /// within a millimetre, late, or the string pot gives no position to steer by.
         /// </summary>
         private void setBellows(bool late)
         {
             BuoyancyEngine be = BuoyancyEngine.Instance;
+            MotherBoard.Instance.EnableChannelPower(MotherBoard.ChannelNames.BellowsPosition);
             double pos = be.getBellowsPositionStringPot(false);
             double error = pos - MissionConfig.SOSetBellowsPosition;
-            if ((error < 1.0 && error > -1.0) || late)
+            if ((error < 1.0 && error > -1.0) || late || double.IsNaN(pos))
             {
                 be.stopMotor();
                 EngrLogger.Comment("APSetup3: bellows at " + pos.ToString("F2") + " mm" + (late ? ", late" : ""));
