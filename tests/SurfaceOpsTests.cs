@@ -111,6 +111,52 @@ namespace CPFUnitTests.Tests
         }
 
         [Fact]
+        public void FastDecreaseLeavesWhenTheBellowsAreOutAndHaltsOnTimeout()
+        {
+            MotherBoard mb = MotherBoard.Instance;
+            mb.Enable5V();
+            mb.EnableChannelPower(MotherBoard.ChannelNames.PumpMotor);
+            LheBoard.Instance.EnablePumpPower(true);
+            BuoyancyEngine.Instance.init();
+            double saved = ABDecreaseBuoyancyFast.EndPosition;
+            TimeSpan savedTimeout = ABDecreaseBuoyancyFast.StateTimeout;
+            WithSV(() =>
+            {
+                ABDecreaseBuoyancyFast ab = new ABDecreaseBuoyancyFast("ABDecFast UT");
+                mb.EnableChannelPower(MotherBoard.ChannelNames.BellowsPosition);
+                double start = BuoyancyEngine.Instance.getBellowsPositionStringPot(false);
+                ABDecreaseBuoyancyFast.EndPosition = start + 1.0;
+                ab.doStateEntryActions();
+                CPFStates next = CPFStates.Surface;
+                for (int i = 0; i < 20 && next == CPFStates.Surface; i++)
+                {
+                    System.Threading.Thread.Sleep(250);
+                    CTD1.Instance.lpfResults.RawPressure = 0;
+                    ab.doStateActions();
+                    next = ab.checkEvents();
+                }
+                ab.doExitActions(false);
+                Assert.Equal(CPFStates.IDLE, next);
+                Assert.True(BuoyancyEngine.Instance.getBellowsPositionStringPot(false) >= start + 1.0);
+
+                CTD1.Instance.lpfResults.RawPressure = ABDecreaseBuoyancyFast.LeavePressure + 1;
+                ab.doStateEntryActions();
+                ab.doStateActions();
+                Assert.Equal(CPFStates.IDLE, ab.checkEvents());
+                ab.doExitActions(false);
+                CTD1.Instance.lpfResults.RawPressure = 0;
+
+                ABDecreaseBuoyancyFast.EndPosition = 1000.0;
+                ABDecreaseBuoyancyFast.StateTimeout = TimeSpan.Zero;
+                ab.doStateEntryActions();
+                Assert.Equal(CPFStates.HaltProfiling, ab.checkEvents());
+            });
+            ABDecreaseBuoyancyFast.EndPosition = saved;
+            ABDecreaseBuoyancyFast.StateTimeout = savedTimeout;
+            Assert.Contains("ABDecFast UT: exit, timed out", Terminal.DebugOutput);
+        }
+
+        [Fact]
         public void MissionDocumentHoldsTheParkEntry()
         {
             Mission.createStandardMission(85f, 2, 6, 0);
