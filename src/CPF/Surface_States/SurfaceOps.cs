@@ -74,6 +74,9 @@ namespace CPF.Surface_States
         {
             _stateStart = Utility.GetMachineTime();
             EngrLogger.Comment(stateName + ": entry, profile " + _profiles + " of " + SV.MaxProfiles);
+            // The surface samples need science files; the program does not open them at boot.
+            if (SciLogger.FileBaseName == null)
+                SciLogger.openNewFiles();
             startAction(actions.GPSFix);
             return CurrentAction;
         }
