@@ -1,7 +1,6 @@
 extern alias sysdll;
 using System;
 using System.Globalization;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using sysdll::System.Text.RegularExpressions;
@@ -40,7 +39,6 @@ namespace CPFUnitTests.Tests
         /// stops it (the class runs long or forever by design) and the motor.</summary>
         static string RunUntil(Type testClass, string text, int seconds, string method = null)
         {
-            typeof(PumpMotorUnitTests).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             int mark = Terminal.DebugOutput.Length;
             Thread t = new Thread(() => { try { if (method == null) MFUnitTest.TestManager.RunTest(testClass); else MFUnitTest.TestManager.RunTest(testClass, method); } catch (ThreadAbortException) { } });
             t.IsBackground = true;
@@ -104,7 +102,6 @@ namespace CPFUnitTests.Tests
         {
             foreach (string job in new[] { "IncreaseBuoyancy", "DecreaseBuoyancy" })
             {
-                typeof(PumpMotorUnitTests).GetField("initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
                 int mark = Terminal.DebugOutput.Length;
                 string o = term.Run(job == "IncreaseBuoyancy" ? "ut incbuoy" : "ut decbuoy", 60);
                 Assert.Contains("PASSED: PumpMotorUnitTests." + job, Terminal.DebugOutput.Substring(mark));

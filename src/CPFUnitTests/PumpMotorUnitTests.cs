@@ -15,11 +15,10 @@ namespace CPFUnitTests
     public class PumpMotorUnitTests
     {
         /// <summary>
-        /// This flag is static while the device fields are per instance, so a second test-class
-        /// instance would skip Init and leave motherboard, lheBoard, emPump and buoyancyEngine
-        /// null.
+        /// Per instance, like the device fields that Init sets, so every test-class instance
+        /// gets its motherboard, lheBoard, emPump and buoyancyEngine.
         /// </summary>
-        private static bool initialized = false;
+        private bool initialized = false;
         private MotherBoard motherboard;
         private LheBoard lheBoard;
         private EnergyMonitorPump emPump;
@@ -272,7 +271,7 @@ namespace CPFUnitTests
             StringBuilder motormsg = new StringBuilder(256);      // response to $RS command
 
             // This test runs with 400 ms between samples and without the doInit flag. Init still
-            // runs here, since it is guarded only by its own static flag.
+            // runs here, since it is guarded only by its own flag.
             delayTime = 400;
             doInit = false;
 

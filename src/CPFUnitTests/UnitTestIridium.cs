@@ -15,10 +15,9 @@ namespace CPFUnitTests
     public class UnitTestIridium
     {
         /// <summary>
-        /// The flag is static but the modem fields are per instance, so a second test object would
-        /// skip Init and leave imodem null.
+        /// Per instance, like the modem fields that Init sets, so every test object gets imodem.
         /// </summary>
-        private static bool runonce = false;
+        private bool runonce = false;
         private IridiumModem1 imodem;
         private MessageQueue _messageQueue;
 
