@@ -264,10 +264,8 @@ namespace HWModules
         private void queueLine()
         {
             if (_lineLength == 0) return;
-            byte[] bytes = new byte[_lineLength];
-            Array.Copy(_line, bytes, _lineLength);
+            MessageQueue.Instance.Enqueue(new MessageHandler(processMessage), _line, _lineLength);
             _lineLength = 0;
-            MessageQueue.Instance.Enqueue(new QRecord(new MessageHandler(processMessage)) { byteArray = bytes, timeStamp = DateTime.Now, state = SV.CurrentState });
         }
     }
 }

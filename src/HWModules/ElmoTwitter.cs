@@ -174,14 +174,8 @@ namespace HWModules
 
         private void enqueueReply()
         {
-            byte[] bytes = new byte[_replyLength];
-            Array.Copy(_reply, bytes, _replyLength);
+            MessageQueue.Instance.Enqueue(null, _reply, _replyLength);
             _replyLength = 0;
-            QRecord record = new QRecord();
-            record.byteArray = bytes;
-            record.timeStamp = DateTime.Now;
-            record.state = SV.CurrentState;
-            MessageQueue.Instance.Enqueue(record);
         }
     }
 }

@@ -82,23 +82,17 @@ namespace HWModules
                         continue;
                     }
                     if (_rxCount == 0) continue;
-                    byte[] line = new byte[_rxCount];
-                    Array.Copy(_rx, line, _rxCount);
-                    _rxCount = 0;
-                    QRecord record = new QRecord(processMessage);
-                    record.byteArray = line;
-                    record.timeStamp = DateTime.Now;
-                    record.state = SV.CurrentState;
-                    MessageQueue.Instance.Enqueue(record);
+                    MessageQueue.Instance.Enqueue(processMessage, _rx, _rxCount);
                     // The bytes after CONNECT belong to the far end, so they stay in the port.
-                    if (startsWith(line, "CONNECT")) _dataMode = true;
+                    if (startsWith(_rx, _rxCount, "CONNECT")) _dataMode = true;
+                    _rxCount = 0;
                 }
             }
         }
 
-        private static bool startsWith(byte[] line, string text)
+        private static bool startsWith(byte[] line, int length, string text)
         {
-            if (line.Length < text.Length) return false;
+            if (length < text.Length) return false;
             for (int i = 0; i < text.Length; i++)
                 if (line[i] != text[i]) return false;
             return true;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 
 namespace SWModules
@@ -40,6 +41,20 @@ namespace SWModules
         public void Enqueue(QRecord record)
         {
             lock (_records) _records.Add(record);
+        }
+
+        /// <summary>
+        /// Queues a copy of the first length bytes of buffer, as received now in the current
+        /// state, for handler (null: for the caller to Dequeue).
+        /// </summary>
+        public void Enqueue(MessageHandler handler, byte[] buffer, int length)
+        {
+            QRecord record = new QRecord(handler);
+            record.byteArray = new byte[length];
+            Array.Copy(buffer, record.byteArray, length);
+            record.timeStamp = DateTime.Now;
+            record.state = SV.CurrentState;
+            Enqueue(record);
         }
 
         /// <summary>

@@ -97,11 +97,7 @@ namespace SensorModules
                 if (c == '\n')
                 {
                     if (_rxCount > 0)
-                    {
-                        byte[] line = new byte[_rxCount];
-                        Array.Copy(_rx, line, _rxCount);
-                        MessageQueue.Instance.Enqueue(new QRecord(processMessage) { byteArray = line, timeStamp = DateTime.Now, state = SV.CurrentState });
-                    }
+                        MessageQueue.Instance.Enqueue(processMessage, _rx, _rxCount);
                     _rxCount = 0;
                 }
                 else if (c != '\r' && _rxCount < MaxLine)

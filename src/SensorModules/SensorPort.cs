@@ -57,10 +57,8 @@ namespace SensorModules
             if (b != '\n') _line[_length++] = b;
             if ((b == '\n' || _length == MaxLine) && _length > 0)
             {
-                byte[] line = new byte[_length];
-                Array.Copy(_line, line, _length);
+                MessageQueue.Instance.Enqueue(_handler, _line, _length);
                 _length = 0;
-                MessageQueue.Instance.Enqueue(new QRecord(_handler) { byteArray = line, timeStamp = DateTime.Now, state = SV.CurrentState });
             }
         }
     }
