@@ -4,7 +4,7 @@ namespace SWModules
 {
     public static class Utils
     {
-        private static readonly DateTime PosixEpoch = new DateTime(1970, 1, 1);
+        public static readonly DateTime PosixEpoch = new DateTime(1970, 1, 1);
 
         /// <summary>
         /// Seconds since 1970-01-01 00:00:00.

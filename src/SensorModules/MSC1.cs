@@ -29,7 +29,6 @@ namespace SensorModules
         /// A deep sample takes the controller a few seconds before it answers.
         /// </summary>
         private static readonly TimeSpan SampleTimeout = new TimeSpan(0, 0, 15);
-        private static readonly DateTime PosixEpoch = new DateTime(1970, 1, 1);
 
         private static MSC1 _instance;
         private static readonly object _lock = new object();
@@ -106,35 +105,33 @@ namespace SensorModules
 
         public short SequenceSendCtdValues()
         {
-            switch (begin(ref _ctdSeq))
-            {
-                case 0: return wakeStep(ref _ctdSeq);
-                case 1: return CheckStateAndAdvance(WaitForResponse(sendCtd, CommandTimeout), ref _ctdSeq);
-                default: return finish(ref _ctdSeq);
-            }
+            return commandSequence(ref _ctdSeq, sendCtd);
         }
 
         public short SequenceSendFitValues(int lo, int hi)
         {
             _fitLo = lo;
             _fitHi = hi;
-            switch (begin(ref _fitSeq))
-            {
-                case 0: return wakeStep(ref _fitSeq);
-                case 1: return CheckStateAndAdvance(WaitForResponse(sendFit, CommandTimeout), ref _fitSeq);
-                default: return finish(ref _fitSeq);
-            }
+            return commandSequence(ref _fitSeq, sendFit);
         }
 
         public short SequenceSendSpectraValues(int lo, int hi)
         {
             _specLo = lo;
             _specHi = hi;
-            switch (begin(ref _specSeq))
+            return commandSequence(ref _specSeq, sendSpectra);
+        }
+
+        /// <summary>
+        /// Wake, then the one command.
+        /// </summary>
+        private short commandSequence(ref short seq, SendCommand cmd)
+        {
+            switch (begin(ref seq))
             {
-                case 0: return wakeStep(ref _specSeq);
-                case 1: return CheckStateAndAdvance(WaitForResponse(sendSpectra, CommandTimeout), ref _specSeq);
-                default: return finish(ref _specSeq);
+                case 0: return wakeStep(ref seq);
+                case 1: return CheckStateAndAdvance(WaitForResponse(cmd, CommandTimeout), ref seq);
+                default: return finish(ref seq);
             }
         }
 
@@ -353,7 +350,7 @@ namespace SensorModules
 
         private static string posixToString(long t)
         {
-            return PosixEpoch.AddTicks(t * TimeSpan.TicksPerSecond).ToString("yyyy-MM-dd HH:mm:ss");
+            return Utils.PosixEpoch.AddTicks(t * TimeSpan.TicksPerSecond).ToString("yyyy-MM-dd HH:mm:ss");
         }
     }
 }
