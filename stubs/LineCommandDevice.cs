@@ -1,4 +1,4 @@
-// Stand-in helper for text-command serial instruments (the optode, radiometer and FLBB
+// Stand-in helper for text-command serial instruments (the optode, radiometer, FLBB and GPS
 // stand-ins): gathers the float's bytes into command lines, and hears nothing while the
 // instrument's power channel is off.
 using System.Text;

@@ -3,35 +3,26 @@
 // float at the surface does. Polls with a bad checksum are ignored; silent while channel 15 is off.
 using System;
 using System.Globalization;
-using System.Text;
 
 namespace Stubs
 {
-    public class UbloxGps : SerialDevice
+    public class UbloxGps : LineCommandDevice
     {
         public const int PowerChannel = 15;
         /// <summary>Start position (degrees) and drift (degrees per hour).</summary>
         const double Latitude = 36.80205, Longitude = -121.79278, DriftPerHour = 0.004;
 
         readonly DateTime started = DateTime.UtcNow;
-        readonly StringBuilder received = new StringBuilder();
 
-        protected override void Received(byte[] data, int offset, int count)
+        public UbloxGps() : base(PowerChannel) { }
+
+        protected override void Command(string sentence)
         {
-            if (!Board.Powered(PowerChannel)) { received.Clear(); return; }
-            for (int i = offset; i < offset + count; i++)
-            {
-                char c = (char)data[i];
-                if (c == '\r') continue;
-                if (c != '\n') { received.Append(c); continue; }
-                string sentence = received.ToString();
-                received.Clear();
-                int star = sentence.IndexOf('*');
-                if (!sentence.StartsWith("$") || star < 0 || sentence.Substring(star + 1) != Checksum(sentence.Substring(1, star - 1))) continue;
-                string body = sentence.Substring(1, star - 1);
-                if (body == "PUBX,00") Reply(Position(DateTime.UtcNow));
-                else if (body == "PUBX,04") Reply(Time(DateTime.UtcNow));
-            }
+            int star = sentence.IndexOf('*');
+            if (!sentence.StartsWith("$") || star < 0 || sentence.Substring(star + 1) != Checksum(sentence.Substring(1, star - 1))) return;
+            string body = sentence.Substring(1, star - 1);
+            if (body == "PUBX,00") Reply(Position(DateTime.UtcNow));
+            else if (body == "PUBX,04") Reply(Time(DateTime.UtcNow));
         }
 
         static string Checksum(string body)
