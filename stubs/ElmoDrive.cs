@@ -1,8 +1,7 @@
 // Stand-in for the Elmo Twitter servo drive on COM2 that turns the buoyancy pump, and for the
 // bellows that the pump moves: it interprets the drive's text commands ("MO=1;", "JV=5000;",
 // "BG;", "VX;", ...) from its own motor state, and integrates the motor speed into the bellows
-// position between the ends of the stroke. It is powered by motherboard channel 2 and the LHE
-// board's pump power line.
+// position between the ends of the stroke. It runs while the LHE board's pump power line is on.
 using System;
 using System.Globalization;
 using System.Text;
@@ -13,8 +12,8 @@ namespace Stubs
     {
         /// <summary>Bellows travel (mm) per encoder count, and the stroke's length.</summary>
         public const double MillimetresPerCount = 1e-5, StrokeMillimetres = 286.0;
-        /// <summary>Power: motherboard channel, and the LHE expander's pump power output bit.</summary>
-        const int PowerChannel = 2, LheSlot = 6, LheAddress = 0x21, PumpPowerBit = 7;
+        /// <summary>Power: the LHE expander's pump power output bit.</summary>
+        const int LheSlot = 6, LheAddress = 0x21, PumpPowerBit = 7;
 
         static readonly object sync = new object();
         static double position = 150.0, velocity;
@@ -31,7 +30,7 @@ namespace Stubs
             get
             {
                 Pca9555 lhe = Board.FindI2C(LheSlot, LheAddress) as Pca9555;
-                return Board.Powered(PowerChannel) && lhe != null && lhe.Output(PumpPowerBit);
+                return lhe != null && lhe.Output(PumpPowerBit);
             }
         }
 

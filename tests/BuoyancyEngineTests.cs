@@ -21,15 +21,15 @@ namespace CPFUnitTests.Tests
 
         static double Num(string s) { return double.Parse(s, CultureInfo.InvariantCulture); }
 
-        /// <summary>Debug output written after mark, while waiting up to seconds for text in it.</summary>
-        static string DebugAfter(int mark, string text, int seconds)
+        /// <summary>Debug output written after mark, while waiting up to seconds for text to show in it times times.</summary>
+        static string DebugAfter(int mark, string text, int seconds, int times = 1)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             string o = "";
             while (DateTime.Now < end)
             {
                 o = Terminal.DebugOutput.Substring(mark);
-                if (o.Contains(text)) break;
+                if (Regex.Matches(o, Regex.Escape(text)).Count >= times) break;
                 Thread.Sleep(50);
             }
             return o;
@@ -37,13 +37,13 @@ namespace CPFUnitTests.Tests
 
         /// <summary>Runs a test class as ut does, on a thread of its own, until the text shows; then
         /// stops it (the class runs long or forever by design) and the motor.</summary>
-        static string RunUntil(Type testClass, string text, int seconds, string method = null)
+        static string RunUntil(Type testClass, string text, int seconds, string method = null, int times = 1)
         {
             int mark = Terminal.DebugOutput.Length;
             Thread t = new Thread(() => { try { if (method == null) MFUnitTest.TestManager.RunTest(testClass); else MFUnitTest.TestManager.RunTest(testClass, method); } catch (ThreadAbortException) { } });
             t.IsBackground = true;
             t.Start();
-            try { return DebugAfter(mark, text, seconds); }
+            try { return DebugAfter(mark, text, seconds, times); }
             finally
             {
                 t.Abort();
@@ -89,12 +89,28 @@ namespace CPFUnitTests.Tests
             Assert.Contains("bad int value", term.Run("pump x"));
         }
 
+        /// <summary>Drive and pump power off, as at the program's start.</summary>
+        static void PumpPowerOff()
+        {
+            MotherBoard.Instance.DisableChannelPower(MotherBoard.ChannelNames.PumpMotor);
+            LheBoard.Instance.EnablePumpPower(false);
+        }
+
+        /// <summary>The test class switches the drive on itself; each SR poll's reply reaches the queue.</summary>
         [Fact]
         public void UtElmoPollsTheStatus()
         {
+            PumpPowerOff();
+            MessageQueue q = MessageQueue.Instance;
+            while (q.Count > 0) q.Dequeue();
             int mark = Terminal.DebugOutput.Length;
             Assert.Contains("Running Elmo Twitter Unit Test", term.Run("ut elmo", 60));
             Assert.Contains("PASSED: ElmoTwitterUnitTest.TestSRCommand", Terminal.DebugOutput.Substring(mark));
+            int replies = 0;
+            QRecord r;
+            while ((r = (QRecord)q.Dequeue()) != null)
+                if (r.handler == null && Regex.IsMatch(Encoding.ASCII.GetString(r.byteArray), @"^\d+;$")) replies++;
+            Assert.True(replies >= 5, replies + " SR replies");
         }
 
         [Fact]
@@ -134,22 +150,24 @@ namespace CPFUnitTests.Tests
         }
 
         /// <summary>Each controller step logs its jog velocity, within the pump's limit, and the test
-        /// pumps the way its sign says.</summary>
+        /// pumps the way its sign says, with the drive as the test class powers it: the bellows move.</summary>
         [Fact]
         public void UtDualleadRunsTheControllerOnCtdPressure()
         {
-            // "...ing Buoyancy" ends the first step, whichever way it pumps.
-            string o = RunUntil(typeof(CPFUnitTests.UT_BuoyancyEngine.BEUnitTests), "ing Buoyancy", 60, "TestDualLeadController");
+            PumpPowerOff();
+            // "...ing Buoyancy" ends a step, whichever way it pumps.
+            string o = RunUntil(typeof(CPFUnitTests.UT_BuoyancyEngine.BEUnitTests), "ing Buoyancy", 90, "TestDualLeadController", 3);
             // The test class leaves the CTD sampling on a timer; stop it and handle what it queued.
             CTD1.Instance.startCommandModeTimer(0);
             MessageQueue.Instance.processQMaxLimit();
-            MatchCollection steps = Regex.Matches(o, @"Dual Lead Depth Controller(?:\t[^\t\r\n]*){6}\t(-?\d+)\s+\S+ \S+\s+(Increasing|Decreasing) Buoyancy");
-            Assert.True(steps.Count > 0, o);
+            MatchCollection steps = Regex.Matches(o, @"Dual Lead Depth Controller\t([^\t\r\n]*)(?:\t[^\t\r\n]*){5}\t(-?\d+)\s+\S+ \S+\s+(Increasing|Decreasing) Buoyancy");
+            Assert.True(steps.Count >= 3, o);
+            Assert.NotEqual(steps[0].Groups[1].Value, steps[steps.Count - 1].Groups[1].Value);
             foreach (Match m in steps)
             {
-                int jv = int.Parse(m.Groups[1].Value);
+                int jv = int.Parse(m.Groups[2].Value);
                 Assert.InRange(jv, -102400, 102400);
-                Assert.Equal(jv >= 0 ? "Increasing" : "Decreasing", m.Groups[2].Value);
+                Assert.Equal(jv >= 0 ? "Increasing" : "Decreasing", m.Groups[3].Value);
             }
         }
 
