@@ -95,10 +95,10 @@ namespace CPFUnitTests
             // A fresh 1024-byte buffer per event means a read longer than 1024 bytes would throw.
             byte[] buf = new byte[1024];
             I2CSerialPort port = (I2CSerialPort)sender;
-            port.Read(buf, 0, port.BytesToRead);
-            // The whole buffer is decoded, so the bytes after those just read stay zero, and the
-            // text builds up across events without being cleared.
-            _sbTemp.Append(SafeEncoding.GetChars(buf));
+            int n = port.Read(buf, 0, port.BytesToRead);
+            // Only the bytes just read are decoded, and the text builds up across events without
+            // being cleared.
+            _sbTemp.Append(SafeEncoding.GetChars(buf, 0, n));
             Debug.Print("Got Line: " + _sbTemp.ToString());
         }
     }

@@ -126,8 +126,7 @@ namespace UnitTests
         [TestMethod]
         public void TestNativeUartSlot2A()
         {
-            // Init is not called here, so mb must already have been set by an energy monitor test
-            // on this instance.
+            Init();
             Debug.Print("\nNative UART Slot 2A Test // Connect to J3\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -151,6 +150,7 @@ namespace UnitTests
         [TestMethod]
         public void TestNativeUartSlot2B()
         {
+            Init();
             Debug.Print("\nNative UART Slot 2B Test // Connect to J3\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -172,6 +172,7 @@ namespace UnitTests
         [TestMethod]
         public void TestNativeUartSlot2C()
         {
+            Init();
             Debug.Print("\nNative UART Slot 2C Test // Connect to J4\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -190,7 +191,7 @@ namespace UnitTests
             mb.Disable5V();
         }
         /// <summary>
-        /// Decimal byte values are printed, and the builder is cleared on every event.
+        /// The received characters are printed, and the builder is cleared on every event.
         /// </summary>
         private void PrintPortData(Object obj, SerialDataReceivedEventArgs e)
         {
@@ -200,7 +201,7 @@ namespace UnitTests
             sb.Clear();
             while (port.BytesToRead > 0)
             {
-                sb.Append(port.ReadByte());
+                sb.Append((char)port.ReadByte());
             }
             Debug.Print("GOT DATA: " + sb.ToString() + " [EOL]\n");
         }
@@ -213,8 +214,8 @@ namespace UnitTests
         {
             Byte[] buffer = new Byte[1024];
             I2CSerialPort port = (I2CSerialPort)sender;
-            port.Read(buffer, 0, port.BytesToRead);
-            _sbTemp.Append(Encoding.UTF8.GetChars(buffer));
+            int n = port.Read(buffer, 0, port.BytesToRead);
+            _sbTemp.Append(Encoding.UTF8.GetChars(buffer, 0, n));
             Debug.Print("Got Line: " + _sbTemp);
         }
         #endregion

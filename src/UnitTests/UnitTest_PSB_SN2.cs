@@ -124,8 +124,7 @@ namespace UnitTests
         [TestMethod]
         public void TestNativeUartSlot1A()
         {
-            // Init is not called in the UART tests, so mb depends on an earlier energy monitor
-            // test having run on this instance.
+            Init();
             Debug.Print("\nNative UART Slot 1A Test // Connect to J2\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -149,6 +148,7 @@ namespace UnitTests
         [TestMethod]
         public void TestNativeUartSlot1B()
         {
+            Init();
             Debug.Print("\nNative UART Slot 1B Test // Connect to J4\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -170,6 +170,7 @@ namespace UnitTests
         [TestMethod]
         public void TestNativeUartSlot1C()
         {
+            Init();
             Debug.Print("\nNative UART Slot1C Test // Connect to J4\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -189,8 +190,7 @@ namespace UnitTests
         }
 
         /// <summary>
-        /// Prints each byte as its decimal value, because Append receives the int that ReadByte
-        /// returns, not a char.
+        /// Prints each byte as its character, cast from the int that ReadByte returns.
         /// </summary>
         public void PrintPortData(Object obj, SerialDataReceivedEventArgs e)
         {
@@ -202,7 +202,7 @@ namespace UnitTests
             sb.Clear();
             while (port.BytesToRead > 0)
             {
-                sb.Append(port.ReadByte());
+                sb.Append((char)port.ReadByte());
             }
             Debug.Print("GOT DATA: " + sb.ToString() + " [EOL]\n");
         }
@@ -215,8 +215,8 @@ namespace UnitTests
         {
             Byte[] buffer = new Byte[1024];
             I2CSerialPort port = (I2CSerialPort)sender;
-            port.Read(buffer, 0, port.BytesToRead);
-            _sbTemp.Append(Encoding.UTF8.GetChars(buffer));
+            int n = port.Read(buffer, 0, port.BytesToRead);
+            _sbTemp.Append(Encoding.UTF8.GetChars(buffer, 0, n));
             Debug.Print("Got Line: " + _sbTemp);
         }
         #endregion

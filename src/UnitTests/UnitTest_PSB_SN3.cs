@@ -135,8 +135,7 @@ namespace UnitTests
         [TestMethod]
         public void TestI2CSerialPortSlot3A()
         {
-            // Init is not called here, so mb is set only if another test on this instance has
-            // already run Init.
+            Init();
             Debug.Print("\nI2C UART Slot3A Test // Connect to J3\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -166,6 +165,7 @@ namespace UnitTests
         [TestMethod]
         public void TestI2CSerialPortSlot3B()
         {
+            Init();
             Debug.Print("\nI2C UART Slot3B Test // Connect to J4\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -191,6 +191,7 @@ namespace UnitTests
         [TestMethod]
         public void TestI2CSerialPortSlot3C()
         {
+            Init();
             Debug.Print("\nI2C UART Slot3C Test // Connect to J5\n");
             WaitForLdr0();
             mb.Enable12V();
@@ -222,9 +223,9 @@ namespace UnitTests
             Byte[] buffer = new Byte[1024];
             I2CSerialPort port = (I2CSerialPort)sender;
             // Reads only the bytes reported as waiting, so the 1024-byte buffer bounds a single
-            // event.
-            port.Read(buffer, 0, port.BytesToRead);
-            _sbTemp.Append(Encoding.UTF8.GetChars(buffer));
+            // event, and decodes only those.
+            int n = port.Read(buffer, 0, port.BytesToRead);
+            _sbTemp.Append(Encoding.UTF8.GetChars(buffer, 0, n));
             Debug.Print("Got Line: " + _sbTemp);
         }
         private StringBuilder _sbTemp = new StringBuilder();

@@ -159,9 +159,7 @@ namespace UnitTests
             MotherBoard mb = MotherBoard.Instance;
             mb.Enable12V();
             mb.Enable5V();
-            // This test enables I2C port 3 rather than channel power 3, yet disables channel power
-            // 3 at the end.
-            mb.EnableI2CPort(3); // always do this
+            mb.EnableChannelPower(3); // always do this
             emslot1c.ReadCtlARegister();
 
             while (--count > 0)
@@ -364,6 +362,8 @@ namespace UnitTests
                 Thread.Sleep(1000);
             }
 
+            port.DataReceived -= new UartDataReceivedEventHandler(port_DataReceived);
+            port.Close();
             mb.DisableChannelPower(9);
         }
 
@@ -375,12 +375,12 @@ namespace UnitTests
 
         void port_DataReceived(object sender, Microsoft.SPOT.EventArgs e)
         {
-            // Reads more than 1024 pending bytes would overflow this buffer; unfilled bytes stay
-            // zero and are still decoded into the text.
+            // Reads more than 1024 pending bytes would overflow this buffer; only the bytes read
+            // are decoded into the text.
             byte[] b = new byte[1024];
             I2CSerialPort port = (I2CSerialPort)sender;
-            port.Read(b, 0, port.BytesToRead);
-            _sbTemp.Append(Encoding.UTF8.GetChars(b));
+            int n = port.Read(b, 0, port.BytesToRead);
+            _sbTemp.Append(Encoding.UTF8.GetChars(b, 0, n));
             Debug.Print("Got Line: " + _sbTemp.ToString());
         }
 

@@ -231,7 +231,7 @@ namespace CPFUnitTests.PowerSwitchBoard
 			sb.Clear();
 			// Drains every byte available when the event fires; later bytes arrive in a new event.
 			while (port.BytesToRead > 0)
-				sb.Append(port.ReadByte());
+				sb.Append((char)port.ReadByte());
 
 			Debug.Print("GOT DATA: " + sb + " [EOL]\n");
 			
@@ -241,9 +241,9 @@ namespace CPFUnitTests.PowerSwitchBoard
 		{
 			byte[] buffer = new byte[1024];
 			var port = (I2CSerialPort)sender;
-			// Reads only the bytes available now, but all 1024 buffer bytes are decoded.
-			port.Read(buffer, 0, port.BytesToRead);
-			_sbTemp.Append(SafeEncoding.GetChars(buffer));
+			// Reads only the bytes available now, and decodes only those.
+			int n = port.Read(buffer, 0, port.BytesToRead);
+			_sbTemp.Append(SafeEncoding.GetChars(buffer, 0, n));
 			Debug.Print("Got Line: " + _sbTemp);
 		}
 

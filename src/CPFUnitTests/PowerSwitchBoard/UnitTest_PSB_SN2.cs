@@ -233,18 +233,18 @@ namespace CPFUnitTests.PowerSwitchBoard
 				sb = new StringBuilder();
 			sb.Clear();
 			while (port.BytesToRead > 0)
-				sb.Append(port.ReadByte());
+				sb.Append((char)port.ReadByte());
 
 			Debug.Print("GOT DATA: " + sb + " [EOL]\n");
 		}
 
 	private void port_DataReceived(object sender, Microsoft.SPOT.EventArgs e)
 		{
-			// The whole buffer is decoded, so bytes past those read are included.
+			// Only the bytes read are decoded.
 			byte[] buffer = new byte[1024];
 			var port = (HWModules.I2CSerialPort)sender;
-			port.Read(buffer, 0, port.BytesToRead);
-			_sbTemp.Append(SafeEncoding.GetChars(buffer));
+			int n = port.Read(buffer, 0, port.BytesToRead);
+			_sbTemp.Append(SafeEncoding.GetChars(buffer, 0, n));
 			Debug.Print("Got Line: " + _sbTemp);
 		}
 

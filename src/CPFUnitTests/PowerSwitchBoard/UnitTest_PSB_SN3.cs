@@ -232,13 +232,12 @@ namespace CPFUnitTests.PowerSwitchBoard
 
 		private void port_DataReceived(object sender, Microsoft.SPOT.EventArgs e)
 		{
-			// A fresh 1024-byte buffer on each event; all of it is decoded, not just the bytes
-			// read.
+			// A fresh 1024-byte buffer on each event; only the bytes read are decoded.
 			byte[] buffer = new byte[1024];
 			var port = (I2CSerialPort)sender;
 			// The count comes from BytesToRead at the time of the call.
-			port.Read(buffer, 0, port.BytesToRead);
-			_sbTemp.Append(SafeEncoding.GetChars(buffer));
+			int n = port.Read(buffer, 0, port.BytesToRead);
+			_sbTemp.Append(SafeEncoding.GetChars(buffer, 0, n));
 			Debug.Print("Got Line: " + _sbTemp);
 		}
 

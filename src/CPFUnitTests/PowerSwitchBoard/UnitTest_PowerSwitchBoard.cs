@@ -148,9 +148,7 @@ namespace CPFUnitTests.PowerSwitchBoard
             MotherBoard mb = MotherBoard.Instance;
             mb.Enable12V();
             mb.Enable5V();
-            // Unlike slots 1A and 1B, this enables the I2C port for channel 3 rather than its
-            // power, yet the end of the test disables channel 3 power.
-            mb.EnableI2CPort(MotherBoard.ChannelNames.SWITCHED_POWER_3);
+            mb.EnableChannelPower(MotherBoard.ChannelNames.SWITCHED_POWER_3);
             mux1.ReadCtlARegister();
             while (--lct > 0)
             {
@@ -357,6 +355,8 @@ namespace CPFUnitTests.PowerSwitchBoard
                 port.Write(data, 0, data.Length);
                 Thread.Sleep(1000);
             }
+            port.DataReceived -= new UartDataReceivedEventHandler(port_DataReceived);
+            port.Close();
             mb.DisableChannelPower(MotherBoard.ChannelNames.SWITCHED_POWER_9);
         }
 
@@ -371,10 +371,10 @@ namespace CPFUnitTests.PowerSwitchBoard
             // Fixed 1024-byte buffer; BytesToRead is passed as the count with no bound against it.
             byte[] buffer = new byte[1024];
             I2CSerialPort port = (I2CSerialPort)sender;
-            port.Read(buffer, 0, port.BytesToRead);
-            // The whole buffer is decoded, not just the bytes read, and _sbTemp keeps growing
-            // across events, so each print shows everything received so far.
-            _sbTemp.Append(SafeEncoding.GetChars(buffer));
+            int n = port.Read(buffer, 0, port.BytesToRead);
+            // Only the bytes read are decoded, and _sbTemp keeps growing across events, so each
+            // print shows everything received so far.
+            _sbTemp.Append(SafeEncoding.GetChars(buffer, 0, n));
             Debug.Print("Got Line: " + _sbTemp.ToString());
         }
     }
