@@ -62,10 +62,10 @@ namespace CPFUnitTests
                                   timeDiff.Minutes * (60 * 1000) +
                                   timeDiff.Seconds * (1000) +
                                   timeDiff.Milliseconds;
-            // The message is built but never printed, so the result is visible only in the fields.
             sbTemp.Clear();
             sbTemp.Append("Elapsed time (mSec) = ");
             sbTemp.Append(elapsedMilliseconds.ToString());
+            Debug.Print(sbTemp.ToString());
         }
     }
 }

@@ -327,10 +327,9 @@ namespace CPFUnitTests
             try
             {
                 decimalPosition = sLat.IndexOf('.');
-                // Minutes start two characters before the decimal point; the length equals the
-                // characters from there to the end less the two trailing the hemisphere letter, so
-                // the letter itself is left out.
-                double fMin = double.Parse(sLat.Substring(decimalPosition - 2, sLat.Length - decimalPosition));
+                // Minutes start two characters before the decimal point and run to the hemisphere
+                // letter, which is left out.
+                double fMin = double.Parse(sLat.Substring(decimalPosition - 2, sLat.Length - decimalPosition + 1));
                 double fDeg = double.Parse(sLat.Substring(0, decimalPosition - 2));
                 decDegrees = fDeg + fMin / 60;
                 if (sLat.Substring(sLat.Length - 1, 1) == "S") decDegrees = -1 * decDegrees;
@@ -353,7 +352,7 @@ namespace CPFUnitTests
             try
             {
                 decimalPosition = sLon.IndexOf('.');
-                double fMin = double.Parse(sLon.Substring(decimalPosition - 2, sLon.Length - decimalPosition));
+                double fMin = double.Parse(sLon.Substring(decimalPosition - 2, sLon.Length - decimalPosition + 1));
                 double fDeg = double.Parse(sLon.Substring(0, decimalPosition - 2));
                 decDegrees = fDeg + fMin / 60;
                 if (sLon.Substring(sLon.Length - 1, 1) == "W") decDegrees = -1 * decDegrees;

@@ -25,25 +25,24 @@ namespace CPFUnitTests
             StringBuilder sBld = new StringBuilder(64);
 
             Debug.Print("Enqueing");
-            // A timestamp before and after each loop brackets its duration. The resolution is only
-            // as fine as the clock format.
-            Debug.Print(DateTime.Now.ToString("HH:mm:ss.000"));
+            // A timestamp before and after each loop, to the millisecond, brackets its duration.
+            Debug.Print(DateTime.Now.ToString("HH:mm:ss.fff"));
             for (int cnt = 0; cnt < 10000; cnt++)
             {
                 Q.Enqueue(cnt);
             }
-            Debug.Print(DateTime.Now.ToString("HH:mm:ss.000"));
+            Debug.Print(DateTime.Now.ToString("HH:mm:ss.fff"));
             Debug.Print("Count = " + Q.Count.ToString());
             
             Debug.Print("Dequeing");
-            Debug.Print(DateTime.Now.ToString("HH:mm:ss.000"));
+            Debug.Print(DateTime.Now.ToString("HH:mm:ss.fff"));
             for (int i = 0; i < 10000; i++)
             {
                 // Printing every item is included in the dequeue time, so that figure is dominated
                 // by the debug output.
                 Debug.Print(Q.Dequeue().ToString());
             }
-            Debug.Print(DateTime.Now.ToString("HH:mm:ss.000"));
+            Debug.Print(DateTime.Now.ToString("HH:mm:ss.fff"));
         }
     }
 }

@@ -61,10 +61,9 @@ namespace CPFUnitTests
 
             TimeSpan onTime = new TimeSpan(0);
 
-            // Both extremes start at 0, so min stays 0 unless a negative pressure arrives, and max
-            // stays 0 unless a positive one does.
-            double minPressure = 0.0;
-            double maxPressure = 0.0;
+            // Both extremes start past any reading, so the first pressure sets them.
+            double minPressure = double.MaxValue;
+            double maxPressure = double.MinValue;
 
             onTime = Utility.GetMachineTime();
 

@@ -9,9 +9,10 @@ using HWModules;
 namespace CPFUnitTests
 {
     /// <summary>
-    /// The class has no TestClass attribute, so a test runner may not pick this test up.
+    /// Lists the newest files of the Data directory, then prints the last one listed.
     /// </summary>
-    class ReadFile
+    [TestClass]
+    public class ReadFile
     {
         [TestMethod]
         public void TestReadFile()
@@ -49,9 +50,8 @@ namespace CPFUnitTests
             else
                 Debug.Print("No files on disk!");
 
-            // The file name is one space, so the path read is the Data directory followed by a
-            // backslash and a space.
-            String foo = " ";
+            // The file read is the last one listed, the first printed above.
+            String foo = Path.GetFileName(files[fileLength - 1]);
             StringBuilder _fileName = new StringBuilder(64);
             _fileName.Clear();
             _fileName.Append(dirName);

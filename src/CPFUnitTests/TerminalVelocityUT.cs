@@ -17,7 +17,8 @@ namespace CPFUnitTests
     /// Buoyancy-engine trial: fills the bellows, wakes the CTD, runs the start-CP state until it
     /// wants to leave, then pumps until the bellows reaches a travel limit or the surface.
     /// </summary>
-    class TerminalVelocityUT
+    [TestClass]
+    public class TerminalVelocityUT
     {
         public StringBuilder sbTemp = new StringBuilder(128);
         public static BuoyancyEngine buoyancyEngine;

@@ -16,7 +16,7 @@ namespace CPFUnitTests.Core
     /// nothing, so the output has to be checked by eye.
     /// </summary>
     [TestClass]
-    class MissionConfigUT
+    public class MissionConfigUT
     {
         [TestMethod]
         public void TestStringParse()
@@ -166,8 +166,7 @@ namespace CPFUnitTests.Core
             // Absolute path on the SD volume. FileMode.Open throws when the file is missing, and
             // this happens outside any catch, so the test stops there.
             string SD_XMLConfigFileAbspath = "\\SD\\config\\cpf.xml";
-            FileStream fileStream = new FileStream(SD_XMLConfigFileAbspath, FileMode.Open);
-            
+            using (FileStream fileStream = new FileStream(SD_XMLConfigFileAbspath, FileMode.Open))
             using (XmlReader MissionConfigXMLFileReader = XmlReader.Create(fileStream))
             {
                 bool readingConfigFile = true;
@@ -206,8 +205,7 @@ namespace CPFUnitTests.Core
 
             string SD_XMLConfigFileAbspath = "\\SD\\config\\cpf.xml";
             // A missing file throws here, outside any catch.
-            FileStream fileStream = new FileStream(SD_XMLConfigFileAbspath, FileMode.Open);
-
+            using (FileStream fileStream = new FileStream(SD_XMLConfigFileAbspath, FileMode.Open))
             using (XmlReader MissionConfigXMLFileReader = XmlReader.Create(fileStream))
             {
                 bool readingConfigFile = true;
@@ -251,7 +249,7 @@ namespace CPFUnitTests.Core
                                         MissionConfig.IBFillLowerLimit = double.Parse(value);
                                         break;
                                     case "bellowsupper":
-                                        MissionConfig.IBFillLowerLimit = double.Parse(value);
+                                        MissionConfig.IBFillUpperLimit = double.Parse(value);
                                         break;
                                     case "sobellowspos":
                                         MissionConfig.SOSetBellowsPosition = double.Parse(value);
@@ -309,10 +307,7 @@ namespace CPFUnitTests.Core
                                         break;
 
                                     case "cppresscutoff":
-                                        // Parsed as an integer, so a value such as "1.5" is
-                                        // rejected and logged even though the setting holds a
-                                        // double.
-                                        MissionConfig.CpPressureCutoff = (double)int.Parse(value);
+                                        MissionConfig.CpPressureCutoff = double.Parse(value);
                                         break;
                                     case "cprunpumptime":
                                         MissionConfig.CpRunPumpTime = int.Parse(value);
@@ -323,16 +318,14 @@ namespace CPFUnitTests.Core
                                         MissionConfig.CPMode = int.Parse(value) == 1;
                                         break;
                                     case "sbecomsampperiod":
-                                        MissionConfig.SBE41CPSamplePeriod = int.Parse(value);
+                                        MissionConfig.SBE41CommandModeSamplePeriod = int.Parse(value);
                                         break;
                                     case "sbecpsampperiod":
                                         MissionConfig.SBE41CPSamplePeriod = int.Parse(value);
                                         break;
 
                                     case "stringpotinverseslope":
-                                        // Integer-only as well, so a fractional slope in the file
-                                        // is rejected and logged.
-                                        MissionConfig.StringPotInverseSlope = (double)int.Parse(value);
+                                        MissionConfig.StringPotInverseSlope = double.Parse(value);
                                         break;
                                     case "stringpotint":
                                         MissionConfig.StringPotIntercept = double.Parse(value);
