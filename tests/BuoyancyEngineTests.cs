@@ -171,6 +171,19 @@ namespace CPFUnitTests.Tests
             }
         }
 
+        /// <summary>The GM dual lead test presets the bellows, then leaves the fast decrease state
+        /// as soon as it reports the surface left, for the velocity loop.</summary>
+        [Fact]
+        public void GmDualLeadLeavesTheFastDecreaseWhenItsEventComes()
+        {
+            string o = RunUntil(typeof(CPFUnitTests.UT_BuoyancyEngine.BEUnitTests), "Running PVPID", 90, "TestGMDualLead");
+            CTD1.Instance.startCommandModeTimer(0);
+            MessageQueue.Instance.processQMaxLimit();
+            Assert.Matches(@"Preset BP = \d+\.\d\d", o);
+            Assert.Single(Regex.Matches(o, "left the surface"));
+            Assert.Contains("Running PVPID until PV is near zero", o);
+        }
+
         /// <summary>0x80000000 is 0 V, the intercept; a code of n counts per mm is n mm above it;
         /// an ADC that does not answer gives NaN.</summary>
         [Fact]

@@ -58,6 +58,17 @@ namespace CPFUnitTests.Tests
             Assert.Equal(100, vi.Matches(o).Count);
         }
 
+        /// <summary>The system monitor test prints the pump and hotel volts, milliamps and joules as decimals.</summary>
+        [Fact]
+        public void SystemEnergyMonitorsPrintPumpAndHotelReadings()
+        {
+            int mark = Terminal.DebugOutput.Length;
+            MFUnitTest.TestManager.RunTest(typeof(LheBoardUnitTests), "TestSystemEnergyMonitors");
+            string o = Terminal.DebugOutput.Substring(mark);
+            Assert.Contains("PASSED: LheBoardUnitTests.TestSystemEnergyMonitors", o);
+            Assert.Equal(20, Regex.Matches(o, @"Pump Volts:\t[\d.]+\tPump milliamps:\t[\d.]+\tPump Joules:\t[\d.]+\tHotel Volts:\t[\d.]+").Count);
+        }
+
         /// <summary>Codes of a monitor in a known state give its volts, milliamps and energy back;
         /// a reset clears the energy; an absent monitor gives NaN.</summary>
         [Fact]

@@ -108,10 +108,9 @@ namespace CPFUnitTests
                 messageQ.processQ();
                 Debug.Print( "^PQ TICKS: " + difftic( ref osTime ) );
 
-                // This result is overwritten by checkGlobalIssues on the next line, so only the
-                // global check decides the loop exit.
+                // The global checks are asked only when checkEvents keeps the state.
                 SV.NextState = state.checkEvents();
-                SV.NextState = state.checkGlobalIssues();
+                if( SV.NextState == SV.CurrentState ) SV.NextState = state.checkGlobalIssues();
 
                 // Waits out the rest of the state-machine period measured from timeStart.
                 StateBase.StateMachinePacer( timeStart );

@@ -25,7 +25,7 @@ namespace CPFUnitTests
             console.writeLine("Beginning Charge Monitor, press CTRL-C to end program...\r\n");
             while (keepLooping)
             {
-                // The console is checked only after a successful poll, so CTRL-C is not seen while
+                // The console is checked after every poll, failed or not, so CTRL-C is seen while
                 // UpdateBatteryBank keeps failing.
                 if (!lb.UpdateBatteryBank())
                 {
@@ -37,16 +37,14 @@ namespace CPFUnitTests
                     console.writeLine("----------------\r\n");
                     lb.PrintBatteryData();
                     Thread.Sleep(5000);
-                    byte readin_UART1 = 0x00;
-                    // Drains every pending byte. keepLooping takes the value from the last byte
-                    // read, so CTRL-C followed by more input in the same drain does not stop the
-                    // loop.
-                    while (console.getch(ref readin_UART1, true))
-                    {
-                        // Throw away any input (it could be mavlink input)
-                        // Check for CTRL-C to terminate program.
-                        keepLooping = (readin_UART1 != 3);  // 3 is the character for CTRL-C
-                    }
+                }
+                byte readin_UART1 = 0x00;
+                // Drains every pending byte. A CTRL-C anywhere in the drain stops the loop.
+                while (console.getch(ref readin_UART1, true))
+                {
+                    // Throw away any input (it could be mavlink input)
+                    // Check for CTRL-C to terminate program.
+                    if (readin_UART1 == 3) keepLooping = false;  // 3 is the character for CTRL-C
                 }
             }
 

@@ -255,13 +255,13 @@ namespace CPFUnitTests
           sbTemp.Clear();
 
           vice = pump.getVICE();
-          sbTemp.Append( "\tPump Volts:\t" + vice.volts.ToString( "d2" ) + "\tPump milliamps:\t" + vice.milliAmps.ToString( "d2" ) + "\tPump Joules:\t" + vice.milliJoules.ToString( "d2" ) );
+          sbTemp.Append( "\tPump Volts:\t" + vice.volts.ToString( "F2" ) + "\tPump milliamps:\t" + vice.milliAmps.ToString( "F2" ) + "\tPump Joules:\t" + vice.milliJoules.ToString( "F2" ) );
           vice.volts = Double.NaN;
           vice.milliAmps = Double.NaN;
           vice.milliJoules = Double.NaN;
 
           vice = hotel.getVICE();
-          sbTemp.Append( "\tHotel Volts:\t" + vice.volts.ToString( "d2" ) + "\tHotel milliamps:\t" + vice.milliAmps.ToString( "d2" ) + "\tHotel Joules:\t" + vice.milliJoules.ToString( "d2" ) );
+          sbTemp.Append( "\tHotel Volts:\t" + vice.volts.ToString( "F2" ) + "\tHotel milliamps:\t" + vice.milliAmps.ToString( "F2" ) + "\tHotel Joules:\t" + vice.milliJoules.ToString( "F2" ) );
 
           Debug.Print( sbTemp.ToString() );
           Thread.Sleep( 1000 );

@@ -194,17 +194,15 @@ namespace CPFUnitTests
             }
 
             // remove leading delimiter
-            for (int i = 0; i < motormsg.Length; i++)
+            while (motormsg.Length > 0)
             {
-                // The check is against index 0 rather than i, so each pass strips one leading ';'
-                // and then rechecks the new first character. The loop stops at the first
-                // non-delimiter, and the shrinking Length bounds it.
+                // Each pass strips one leading ';' and then rechecks the new first character. The
+                // loop stops at the first non-delimiter or when the reply is empty.
                 if (motormsg[0] == ';') motormsg.Remove(0, 1);
                 else break;
             }
-            // Fields are indexed 0 through 5 below, so the reply must hold at least six
-            // ';'-separated fields. A shorter or empty reply throws IndexOutOfRangeException at
-            // the first missing index.
+            // Fields are indexed 0 through 5 below; a reply of fewer than six ';'-separated
+            // fields (late or partial) logs the row without them.
             string[] sa = (motormsg.ToString()).Split(';');
 
             // motor stats
@@ -213,12 +211,15 @@ namespace CPFUnitTests
             sbTemp.Append("BP: " + mmFromOuter.ToString("F2")).Append('\t');
             sbTemp.Append("CPF V: " + (em.volts).ToString("F1")).Append('\t');
             sbTemp.Append("CPF mAmps: " + em.amps.ToString("F0")).Append('\t');
-            sbTemp.Append("VX: " + sa[0]).Append('\t');
-            sbTemp.Append("ID: " + sa[1]).Append("\t");
-            sbTemp.Append("IQ: " + sa[2]).Append('\t');
-            sbTemp.Append("MF: " + sa[3]).Append('\t');
-            sbTemp.Append("MO: " + sa[4]).Append('\t');
-            sbTemp.Append("SO: " + sa[5]).Append('\t');
+            if (sa.Length >= 6)
+            {
+                sbTemp.Append("VX: " + sa[0]).Append('\t');
+                sbTemp.Append("ID: " + sa[1]).Append("\t");
+                sbTemp.Append("IQ: " + sa[2]).Append('\t');
+                sbTemp.Append("MF: " + sa[3]).Append('\t');
+                sbTemp.Append("MO: " + sa[4]).Append('\t');
+                sbTemp.Append("SO: " + sa[5]).Append('\t');
+            }
             // faults
             sbTemp.Append("MB Pump Fault Not: " + lheCCA.isPumpPowerNotFaulted.ToString()).Append('\t');
             sbTemp.Append(motormsg.ToString());
@@ -410,8 +411,9 @@ namespace CPFUnitTests
 
             msg.Clear();
             msg.Append("Start decreasing buoyancy");
-            // The label is cleared without being logged, and rows in the loop that follows go to
-            // Debug.Print rather than the engineering log.
+            // The label goes to the engineering log, but rows in the loop that follows go to
+            // Debug.Print.
+            EngrLogger.writeToColumns(msg);
             buoyancyEngine.decreaseBuoyancy(jogVelocity);
             msg.Clear();
             Thread.Sleep(2000);
@@ -446,6 +448,7 @@ namespace CPFUnitTests
             buoyancyEngine.stopMotor();
             msg.Clear();
             msg.Append("Stop pumping");
+            EngrLogger.writeToColumns(msg);
             // Stopping the motor twice is harmless, and it ensures the motor is stopped before the
             // valve is closed.
             buoyancyEngine.stopMotor();
@@ -669,12 +672,12 @@ namespace CPFUnitTests
             buoyancyEngine = BuoyancyEngine.Instance;
             Thread.Sleep(1000);
 
-            // The flag is set before buoyancyEngine.init(), so if init throws, later calls still
-            // return early without retrying.
-            initialized = true;
-
             buoyancyEngine.init();
             Thread.Sleep(1000);
+
+            // The flag is set after buoyancyEngine.init(), so if init throws, the next call
+            // retries.
+            initialized = true;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace CPFUnitTests
 
     /// <summary>
     /// Talks to the modem directly on COM3 at 19200 baud, bypassing the modem driver. The static
-    /// port means it is opened once per run.
+    /// port is opened by TestSBD and closed again at its end.
     /// </summary>
     [TestClass]
     public class SBDUnitTests
@@ -64,12 +64,12 @@ namespace CPFUnitTests
             modemPort.Write(wtReset, 0, wtReset.Length);
             Thread.Sleep(1000);
 
-            sbTemp.Clear();
-            sbTemp.Append("2018-07-10T23:59:36Z,GPS TOF,000114.00Lat,0000.00000 NLon,00000.00000 ENum Sats,0,NAK SBD,SQ,-1,MO Stat,-,,Mission TO,24:00:00,Park Time,01:00:00,Park P,100,Prof Num,-1 of 10,Max P,0.000,RecMode,True,BBVolts,0.000,Can P,1010.193,Can Hum,51.034,,..,\r");
+            StringBuilder sbMsg = new StringBuilder(256);
+            sbMsg.Append("2018-07-10T23:59:36Z,GPS TOF,000114.00Lat,0000.00000 NLon,00000.00000 ENum Sats,0,NAK SBD,SQ,-1,MO Stat,-,,Mission TO,24:00:00,Park Time,01:00:00,Park P,100,Prof Num,-1 of 10,Max P,0.000,RecMode,True,BBVolts,0.000,Can P,1010.193,Can Hum,51.034,,..,\r");
             Debug.Print("Loading Message into modem buffer");
             // The text is pure ASCII, so its character count equals its UTF-8 byte count, which
             // makes the length passed to Write correct.
-            modemPort.Write(Encoding.UTF8.GetBytes(sbTemp.ToString()), 0, sbTemp.Length);
+            modemPort.Write(Encoding.UTF8.GetBytes(sbMsg.ToString()), 0, sbMsg.Length);
             Thread.Sleep(1000);
 
             // SBDIX is sent three times, five seconds apart, with no check that an earlier session
@@ -81,6 +81,8 @@ namespace CPFUnitTests
                 modemPort.Write(and2, 0, and2.Length);
                 Thread.Sleep(5000);
             }
+            modemPort.DataReceived -= new SerialDataReceivedEventHandler(dataRXHandler);
+            modemPort.Close();
         }
 
         [TestMethod]

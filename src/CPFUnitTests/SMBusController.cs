@@ -66,7 +66,7 @@ namespace CPFUnitTests
         /// Command-write then data-read, run as one combined transfer with no stop between them.
         /// </summary>
         private I2CDevice.I2CTransaction[] _wrTransaction = new I2CDevice.I2CTransaction[2];
-        private I2CDevice.I2CTransaction[] _wTransaction = new I2CDevice.I2CTransaction[3];
+        private I2CDevice.I2CTransaction[] _wTransaction = new I2CDevice.I2CTransaction[1];
 
         public SMBusController(I2CDevice.Configuration config, int slotnumber = 0) : base(config, slotnumber) { }
 
@@ -209,9 +209,9 @@ namespace CPFUnitTests
             _wrTransaction[0] = CreateWriteTransaction(_address);
             _wrTransaction[1] = CreateReadTransaction(_readWordBuff);
 
-            // 500 is the transfer timeout in milliseconds, and 0 bytes transferred counts as
-            // failure.
-            if (Execute(_wrTransaction, 500) == 0)
+            // 500 is the transfer timeout in milliseconds, and fewer than the command byte and
+            // both data bytes transferred counts as failure.
+            if (Execute(_wrTransaction, 500) < _address.Length + _readWordBuff.Length)
             {
                 return (0);
             }
@@ -249,8 +249,8 @@ namespace CPFUnitTests
             _writeWordBuff[0] = (byte)command;
             _writeWordBuff[1] = (byte)(value & 0xFF);
             _writeWordBuff[2] = (byte)((value & 0xFF00) >> 8);
-            // The transaction is only stored in the array here; this method never calls Execute.
             _wTransaction[0] = CreateWriteTransaction(_writeWordBuff);
+            Execute(_wTransaction, 500);
         }
 
     } // end SMBusController class

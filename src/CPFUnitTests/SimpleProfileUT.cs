@@ -146,10 +146,9 @@ namespace CPFUnitTests
                 messageQ.processQ();
                 Debug.Print( "^PQ TICKS: " + difftic( ref osTime ) );
 
-                // Overwritten at once by checkGlobalIssues, so only the global check decides the
-                // loop exit.
+                // The global checks are asked only when checkEvents keeps the state.
                 SV.NextState = state.checkEvents();
-                SV.NextState = state.checkGlobalIssues();
+                if( SV.NextState == SV.CurrentState ) SV.NextState = state.checkGlobalIssues();
 
                 StateBase.StateMachinePacer( timeStart );
 

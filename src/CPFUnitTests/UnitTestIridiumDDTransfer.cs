@@ -15,7 +15,7 @@ namespace CPFUnitTests
     public class UnitTestIridiumDDTransfer
     {
         private IridiumModem1 iModem1;
-        static bool runonce = false;
+        bool runonce = false;
 
         [TestMethod]
         public void TestIridiumDD_BidirectionalTransfer()
@@ -27,36 +27,41 @@ namespace CPFUnitTests
             session.Password = "<password>";
             // The number is passed to Connect as a byte array, which is the form Connect takes.
             byte[] num = Encoding.UTF8.GetBytes("+15555550100");
-            result = session.Connect(num);
-            Assert.AreEqual(result, 0);
-            result = session.Login();
-            Assert.AreEqual(result, 0);
-            // The server copy is removed before the upload, so it cannot clash with the file being
-            // sent.
-            session.SendCommand("rm graph.pdf\r");
-            result = session.ZModemSendTransaction(@"\SD\graph.pdf");
-            Assert.AreEqual(result, 0);
             try
             {
-                if (File.Exists(@"\SD\manifest.txt")) File.Delete(@"\SD\manifest.txt");
-            }
-            catch
-            {
+                result = session.Connect(num);
+                Assert.AreEqual(result, 0);
+                result = session.Login();
+                Assert.AreEqual(result, 0);
+                // The server copy is removed before the upload, so it cannot clash with the file
+                // being sent.
+                session.SendCommand("rm graph.pdf\r");
+                result = session.ZModemSendTransaction(@"\SD\graph.pdf");
+                Assert.AreEqual(result, 0);
+                try
+                {
+                    if (File.Exists(@"\SD\manifest.txt")) File.Delete(@"\SD\manifest.txt");
+                }
+                catch
+                {
 
+                }
+                // The download runs only after the upload has succeeded; if any assert fails, the
+                // call is still hung up below.
+                result = session.ZModemReceiveTransaction("~/manifest.txt", @"\SD\");
+                Assert.AreEqual(result, 0);
             }
-            // The download runs only after the upload has succeeded; if any assert fails,
-            // Disconnect is skipped and the call stays up.
-            result = session.ZModemReceiveTransaction("~/manifest.txt", @"\SD\");
-            Assert.AreEqual(result, 0);
-            session.Disconnect();
+            finally
+            {
+                session.Disconnect();
+            }
         }
         public void Init()
         {
             if (!runonce)
             {
 
-                // runonce is static but iModem1 belongs to each instance, so a second instance of
-                // this class would leave iModem1 null.
+                // runonce belongs to each instance, like iModem1, so every instance gets the modem.
                 runonce = true;
                 iModem1 = IridiumModem1.Instance;
                 Debug.Print("Initializing Iridium Modem");

@@ -55,7 +55,7 @@ namespace CPFUnitTests
 
             EngrLogger.Comment("Session Dialing");
             // Up to 5 dial attempts, one second apart; when they run out, the code goes to
-            // DropLine with didConnect still false.
+            // DropLine with didConnect still false, and the test fails there.
             int cnt = 5;
             do
             {
@@ -125,6 +125,7 @@ namespace CPFUnitTests
             session.Disconnect();
             bool running = true;
 
+            if (cnt == 0) Assert.Fail("No connection after 5 dial attempts");
             if (!didConnect) return;
             bool hadTimeout = false;
             int timeoutRetries = 0;

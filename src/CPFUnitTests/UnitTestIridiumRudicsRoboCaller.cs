@@ -27,13 +27,12 @@ namespace CPFUnitTests
         static MotherBoard mother;
 
         /// <summary>
-        /// Raw bytes from one DataReceived event; the read length is BytesToRead, so a burst longer
-        /// than 1024 bytes would overrun this buffer.
+        /// Raw bytes from one DataReceived event; a read takes at most 1024 of the waiting bytes.
         /// </summary>
         private byte[] buffer = new byte[1024];
         /// <summary>
-        /// Holds one modem line as it builds up; midx is never bounded, so a line over 1024 bytes
-        /// without a carriage return would overrun it.
+        /// Holds one modem line as it builds up; a line over 1024 bytes without a carriage return is
+        /// dropped and a new one started.
         /// </summary>
         private byte[] message = new byte[1024];
         private int midx = 0;
@@ -220,7 +219,7 @@ namespace CPFUnitTests
             {
                 // Reads whatever is waiting. If the read throws, bytesRead stays 0, and gotMsg is
                 // still set below.
-                bytesRead = imodem.IOPort.Read(buffer, 0, imodem.IOPort.BytesToRead);
+                bytesRead = imodem.IOPort.Read(buffer, 0, System.Math.Min(buffer.Length, imodem.IOPort.BytesToRead));
             }
             catch
             {
@@ -235,6 +234,7 @@ namespace CPFUnitTests
                 {
                     continue;
                 }
+                if (midx == message.Length) midx = 0;
                 message[midx++] = buffer[i];
                 if (buffer[i] == '\r')
                 {

@@ -148,6 +148,7 @@ namespace CPFUnitTests.UT_BuoyancyEngine
                     Thread.Sleep(100);
 
             } while ((Utility.GetMachineTime() - missionTS).Ticks / TimeSpan.TicksPerMinute < CONTROL_TIME_OUT_MIN);
+            be.stopMotor();
         }
 
         //---------
@@ -211,7 +212,7 @@ namespace CPFUnitTests.UT_BuoyancyEngine
             //Preset to 191.5 mm bellows position (2.5mm extra).  Extend and retract method does not filter out hysteresis in StringPot
             double sP = double.NaN;
             sP = be.getBellowsPositionStringPot(false);
-            EngrLogger.writeToColumns( "Preset BP = " + sP.ToString("d2"));
+            EngrLogger.writeToColumns( "Preset BP = " + sP.ToString("F2"));
 
             EngrLogger.CurrentState.Clear();  EngrLogger.CurrentState.Append("Preset bellows");
 
@@ -245,7 +246,7 @@ namespace CPFUnitTests.UT_BuoyancyEngine
                 }
 
                 sP = be.getBellowsPositionStringPot( false);
-                EngrLogger.writeToColumns( "BP = " + sP.ToString("d2"));
+                EngrLogger.writeToColumns( "BP = " + sP.ToString("F2"));
 
                 // Both bounds are exclusive, so a reading of exactly 185.0 or 190.0 keeps the
                 // motor running.
@@ -272,9 +273,8 @@ namespace CPFUnitTests.UT_BuoyancyEngine
 
                 messageQueue.processQ();
 
-				// This overwrites the checkEvents result from two lines up. Only checkGlobalIssues
-				// decides the exit and the transition below.
-				SV.NextState = sbase[sbaseIndex].checkGlobalIssues();
+				// The global checks are asked only when checkEvents keeps the state.
+				if (SV.NextState == initState) SV.NextState = sbase[sbaseIndex].checkGlobalIssues();
 				if (SV.NextState != initState)
 				{
                     be.stopMotor();
@@ -448,12 +448,12 @@ namespace CPFUnitTests.UT_BuoyancyEngine
             // give 25 × (8.7 − 17.4 + 8.7) = 0.
             double yUnitsRPS = gain*(8.7 * xHistory[0]  - 17.4 * xHistory[1] + 8.7 * xHistory[2]       +0.54 * yRPSHistory[1] + 0.148 * yRPSHistory[2]);
 			Microsoft.SPOT.Debug.Print("xHistory0-2, yRPSHistory1-2, v: " +
-				xHistory[0].ToString("d3") + 
-				xHistory[1].ToString("d3") +
-				xHistory[2].ToString("d3") + 
-				yRPSHistory[1].ToString("d3") + 
-				yRPSHistory[2].ToString("d3") + 
-				yUnitsRPS.ToString("d3"));
+				xHistory[0].ToString("F3") + 
+				xHistory[1].ToString("F3") +
+				xHistory[2].ToString("F3") + 
+				yRPSHistory[1].ToString("F3") + 
+				yRPSHistory[2].ToString("F3") + 
+				yUnitsRPS.ToString("F3"));
 
 
             //Software Overflow: Saturate to +-50mm/s
