@@ -176,9 +176,14 @@ namespace CPFUnitTests.Tests
         [Fact]
         public void GmDualLeadLeavesTheFastDecreaseWhenItsEventComes()
         {
+            StringBuilder stateColumn = EngrLogger.CurrentState;
             string o = RunUntil(typeof(CPFUnitTests.UT_BuoyancyEngine.BEUnitTests), "Running PVPID", 90, "TestGMDualLead");
             CTD1.Instance.startCommandModeTimer(0);
             MessageQueue.Instance.processQMaxLimit();
+            // The test class leaves its states behind; put back those the other jobs log and run under.
+            EngrLogger.CurrentState = stateColumn;
+            SV.CurrentState = SV.NextState = SV.PastState = CPFStates.IDLE;
+            SV.RunPVPID = false;
             Assert.Matches(@"Preset BP = \d+\.\d\d", o);
             Assert.Single(Regex.Matches(o, "left the surface"));
             Assert.Contains("Running PVPID until PV is near zero", o);

@@ -57,6 +57,18 @@ namespace CPFUnitTests.Tests
             Assert.Matches(@"CTD pressure -?\d+\.\d\d dbar, velocity -?\d+\.\d{3} dbar/s", output);
         }
 
+        /// <summary>The stuck pressure test of ut ctd formats each simulated pressure and prints the counts after it.</summary>
+        [Fact]
+        public void UtCtdStuckPressureFormatsEverySimulatedPressure()
+        {
+            Terminal.Start();
+            int from = Terminal.DebugOutput.Length;
+            MFUnitTest.TestManager.RunTest(typeof(CTDUnitTests), "TestStuckPressure");
+            string output = Terminal.DebugOutput.Substring(from);
+            Assert.Contains("PASSED: CTDUnitTests.TestStuckPressure", output);
+            Assert.Matches(@"199\tPressure:\t1\.230\tStuck pressure count:\t\d+\tPower cycle count:\t\d+", output);
+        }
+
         [Fact]
         public void UtGpsSetsTheClockAndReadsPositions()
         {
