@@ -18,6 +18,8 @@ namespace CPFUnitTests.Tests
         public void QueueHandsRecordsToHandlersInOrderAndKeepsRecordsWithoutOne()
         {
             MessageQueue q = MessageQueue.Instance;
+            // A reply that an earlier job's instrument still had on its way lands before the queue is emptied.
+            System.Threading.Thread.Sleep(1000);
             while (q.Count > 0) q.Dequeue();
             StringBuilder seen = new StringBuilder();
             MessageHandler handler = r => seen.Append((char)r.byteArray[0]);
