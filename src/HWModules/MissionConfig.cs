@@ -16,7 +16,7 @@ namespace HWModules
         /// Period of one state machine cycle.
         /// </summary>
         public static int smCyclePeriodMilliseconds = 1000;
-        public static TimeSpan smCyclePeriod = new TimeSpan(0, 0, 0, 0, 1000);
+        public static TimeSpan smCyclePeriod = new TimeSpan(0, 0, 0, 0, smCyclePeriodMilliseconds);
 
         /// <summary>
         /// Bellows position (mm) and jog velocity that surface operations set.
