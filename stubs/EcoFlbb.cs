@@ -7,11 +7,11 @@ namespace Stubs
 {
     public class EcoFlbb : LineCommandDevice
     {
-        public const int Channel = 9;
+        public const int PowerChannel = 9;
         public int Packet = 1, Samples;
         readonly DateTime started = DateTime.Now;
 
-        public EcoFlbb() : base(Channel) { }
+        public EcoFlbb() : base(PowerChannel) { }
 
         protected override void Command(string line)
         {

@@ -8,12 +8,12 @@ namespace Stubs
 {
     public class Ocr504 : LineCommandDevice
     {
-        public const int Channel = 8;
+        public const int PowerChannel = 8;
         public int Serial = 123, Frame;
         public bool CommandMode;
         readonly DateTime started = DateTime.Now;
 
-        public Ocr504() : base(Channel) { }
+        public Ocr504() : base(PowerChannel) { }
 
         string Header { get { return "SATDI4" + Serial.ToString("D4"); } }
 

@@ -7,13 +7,13 @@ namespace Stubs
 {
     public class Optode4330 : LineCommandDevice
     {
-        public const int Channel = 6;
+        public const int PowerChannel = 6;
         public int Serial = 1234, SamplesTaken;
         public double Salinity = 0, Interval = 2;
         public bool Running;
         readonly DateTime started = DateTime.Now;
 
-        public Optode4330() : base(Channel) { }
+        public Optode4330() : base(PowerChannel) { }
 
         string Prefix(string name) { return name + "\t4330\t" + Serial + "\t"; }
 
