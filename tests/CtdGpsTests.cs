@@ -147,7 +147,7 @@ namespace CPFUnitTests.Tests
             for (int i = 1; i <= CTD1.StuckPressureLimit + 1; i++) ctd.processMessage(Record("5.01", t.AddSeconds(100 + i)));
             Assert.Equal(1, ctd.powerCycleCount);
             Assert.Equal(0, ctd.getStuckPressureCount());
-            Assert.True(Board.Powered(1));
+            Assert.True(Board.Powered(Sbe41.PowerChannel));
             ctd.processMessage(Record("5.01", t.AddSeconds(200)));
             Assert.Equal(1, ctd.getStuckPressureCount());
         }
