@@ -17,7 +17,7 @@ namespace HWModules
         /// is offset binary (0x80000000 is 0 V), sent most significant byte first.
         /// </summary>
         public const ushort StringPotAdcAddress = 0x24;
-        public const int StringPotAdcSlot = 6;
+        public const int StringPotAdcSlot = LheBoard.I2CSlot;
         private const byte AdcConversionConfig = 0x00;
 
         /// <summary>
