@@ -116,11 +116,11 @@ namespace CPFUnitTests.Tests
         [Fact]
         public void UtIncbuoyAndDecbuoyLogABellowsRowBetweenValveOpenAndClose()
         {
-            foreach (string job in new[] { "IncreaseBuoyancy", "DecreaseBuoyancy" })
+            foreach (string method in new[] { "IncreaseBuoyancy", "DecreaseBuoyancy" })
             {
                 int mark = Terminal.DebugOutput.Length;
-                string o = term.Run(job == "IncreaseBuoyancy" ? "ut incbuoy" : "ut decbuoy", 60);
-                Assert.Contains("PASSED: PumpMotorUnitTests." + job, Terminal.DebugOutput.Substring(mark));
+                string o = term.Run(method == "IncreaseBuoyancy" ? "ut incbuoy" : "ut decbuoy", 60);
+                Assert.Contains("PASSED: PumpMotorUnitTests." + method, Terminal.DebugOutput.Substring(mark));
                 Assert.Matches(@"MV opened[\s\S]*\t0\t[\d:.]+\t\t[\d.]+\t\t[\d.]+\t\t[\d.]+[\s\S]*MV closed", o);
             }
         }

@@ -25,14 +25,14 @@ namespace CPFUnitTests.Tests
         [Fact]
         public void FileCommandsWorkOnTheCardAndReportEachError()
         {
-            string dir = "\\SD\\t2files";
+            string dir = "\\SD\\filecmds";
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             term.Run("cd \\SD");
-            Assert.Contains("Directory successfully created", term.Run("mkdir t2files"));
-            Assert.Contains("ERROR: directory already exists.", term.Run("mkdir t2files"));
-            Assert.Contains("Changed working directory to \\SD\\t2files", term.Run("cd t2files"));
-            Assert.Contains("\\SD\\t2files\r\n", term.Run("pwd"));
-            term.Run("touch \\SD\\t2files\\a.txt");
+            Assert.Contains("Directory successfully created", term.Run("mkdir filecmds"));
+            Assert.Contains("ERROR: directory already exists.", term.Run("mkdir filecmds"));
+            Assert.Contains("Changed working directory to \\SD\\filecmds", term.Run("cd filecmds"));
+            Assert.Contains("\\SD\\filecmds\r\n", term.Run("pwd"));
+            term.Run("touch \\SD\\filecmds\\a.txt");
             Assert.Contains("a.txt\t9 B", term.Run("dir"));
             Assert.Contains("1 File(s) copied.", term.Run("cp a.txt b.txt"));
             Assert.Contains("b.txt:exists, use -f flag to overwrite", term.Run("cp a.txt b.txt"));
@@ -48,7 +48,7 @@ namespace CPFUnitTests.Tests
             Assert.Contains("Deleting:", term.Run("rm *"));
             Assert.False(File.Exists(dir + "\\a.txt"));
             term.Run("cd \\SD");
-            Assert.Contains("Directory deleted.", term.Run("rm -f t2files"));
+            Assert.Contains("Directory deleted.", term.Run("rm -f filecmds"));
             Assert.False(Directory.Exists(dir));
         }
 
