@@ -11,7 +11,7 @@ using Xunit;
 
 namespace CPFUnitTests.Tests
 {
-    /// <summary>The bridge-port jobs (ut optode, ut ocr, ut flbb, com 7) and the rules they rest on:
+    /// <summary>The bridge-port commands (ut optode, ut ocr, ut flbb, com 7) and the rules they rest on:
     /// the reply parsers, line gathering and the UART bridge's registers and FIFOs.</summary>
     public class BridgeSensorTests
     {

@@ -180,7 +180,7 @@ namespace CPFUnitTests.Tests
             string o = RunUntil(typeof(CPFUnitTests.UT_BuoyancyEngine.BEUnitTests), "Running PVPID", 90, "TestGMDualLead");
             CTD1.Instance.startCommandModeTimer(0);
             MessageQueue.Instance.processQMaxLimit();
-            // The test class leaves its states behind; put back those the other jobs log and run under.
+            // The test class leaves its states behind; put back those the other tests log and run under.
             EngrLogger.CurrentState = stateColumn;
             SV.CurrentState = SV.NextState = SV.PastState = CPFStates.IDLE;
             SV.RunPVPID = false;

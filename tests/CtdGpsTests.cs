@@ -9,7 +9,7 @@ using Xunit;
 namespace CPFUnitTests.Tests
 {
     /// <summary>
-    /// The CTD, GPS and PTH jobs through the console, and the parsing rules of the CTD and GPS
+    /// The CTD, GPS and PTH commands through the console, and the parsing rules of the CTD and GPS
     /// drivers.
     /// </summary>
     public class CtdGpsTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace CPFUnitTests.Tests
 {
     /// <summary>
-    /// The rules the console's jobs rest on: the message queue, the engineering log's columns,
+    /// The rules the console's commands rest on: the message queue, the engineering log's columns,
     /// the sensor check's compensation and the states' global checks.
     /// </summary>
     public class FirmwareCoreTests
@@ -18,7 +18,7 @@ namespace CPFUnitTests.Tests
         public void QueueHandsRecordsToHandlersInOrderAndKeepsRecordsWithoutOne()
         {
             MessageQueue q = MessageQueue.Instance;
-            // A reply that an earlier job's instrument still had on its way lands before the queue is emptied.
+            // A reply that an earlier test's instrument still had on its way lands before the queue is emptied.
             System.Threading.Thread.Sleep(1000);
             while (q.Count > 0) q.Dequeue();
             StringBuilder seen = new StringBuilder();

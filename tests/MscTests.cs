@@ -8,7 +8,7 @@ using Xunit;
 namespace CPFUnitTests.Tests
 {
     /// <summary>
-    /// The multi-sensor controller job and the retry, timeout and refusal paths of its sequencers,
+    /// The multi-sensor controller command (ut msc) and the retry, timeout and refusal paths of its sequencers,
     /// against the controller stand-in on COM6.
     /// </summary>
     public class MscTests
