@@ -16,12 +16,10 @@ namespace HWModules
         private static readonly I2CDevice.Configuration _muxConfig = new I2CDevice.Configuration(MuxAddress, 100);
         private readonly byte[] _slotSelect = new byte[1];
         private readonly I2CDevice.Configuration _config;
-        private readonly int _slot;
 
         public I2CPortBase(I2CDevice.Configuration config, int slotnumber = 0)
         {
             _config = config;
-            _slot = slotnumber;
             _slotSelect[0] = (byte)(1 << slotnumber);
         }
 
