@@ -129,7 +129,7 @@ namespace Stubs
             AddI2C(6, 0x20, new Pca9555 { ExternalInputs = 0x0001 }); // bit 0: pump supply fault line, pulled high
             AddI2C(6, 0x21, new Pca9555());
             AddI2C(6, LheMcu.Address, new LheMcu());
-            AddI2C(6, 110, new Ltc2946(() => ((Pca9555)FindI2C(6, 0x21)).Output(7), 0.05, 1.9)); // pump supply: Pump_15V
+            AddI2C(6, 110, new Ltc2946(() => PumpPowerOn, 0.05, 1.9));                          // pump supply: Pump_15V
             AddI2C(6, 111, new Ltc2946(() => Powered(4), 0.15, 0.6));                            // battery bus: channel 4 (BAT)
             for (int s = 0; s < 4; s++) AddI2C(s, SbsBattery.Address, new SbsBattery(0.55 + 0.1 * s, 1001 + s));
             Attach("COM6", new MultiSensorController());
@@ -146,6 +146,9 @@ namespace Stubs
         }
 
         public static bool Powered(int channel) { return Pins.Get(PowerPinBase + channel); }
+
+        /// <summary>The LHE expander's (slot 6, 0x21) pump power output, bit 7 (Pump_15V).</summary>
+        public static bool PumpPowerOn { get { return ((Pca9555)FindI2C(6, 0x21)).Output(7); } }
 
         /// <summary>Wires a port name to a device on a new line; a port opened later gets it.</summary>
         public static void Attach(string port, SerialDevice device)

@@ -12,8 +12,6 @@ namespace Stubs
     {
         /// <summary>Bellows travel (mm) per encoder count, and the stroke's length.</summary>
         public const double MillimetresPerCount = 1e-5, StrokeMillimetres = 286.0;
-        /// <summary>Power: the LHE expander's pump power output bit.</summary>
-        const int LheSlot = 6, LheAddress = 0x21, PumpPowerBit = 7;
 
         static readonly object sync = new object();
         static double position = 150.0, velocity;
@@ -25,15 +23,6 @@ namespace Stubs
 
         readonly StringBuilder command = new StringBuilder();
 
-        static bool Powered
-        {
-            get
-            {
-                Pca9555 lhe = Board.FindI2C(LheSlot, LheAddress) as Pca9555;
-                return lhe != null && lhe.Output(PumpPowerBit);
-            }
-        }
-
         /// <summary>The bellows position (mm) now.</summary>
         public static double BellowsPosition { get { lock (sync) { Advance(); return position; } } }
 
@@ -44,7 +33,7 @@ namespace Stubs
             DateTime now = DateTime.Now;
             double dt = (now - last).TotalSeconds;
             last = now;
-            if (!Powered) { motorOn = moving = false; velocity = 0; return; }
+            if (!Board.PumpPowerOn) { motorOn = moving = false; velocity = 0; return; }
             double target = motorOn && moving ? activeJogVelocity : 0;
             double rate = Math.Abs(target) > Math.Abs(velocity) ? acceleration : deceleration;
             double ramp = Math.Min(dt, Math.Abs(target - velocity) / rate);
@@ -62,7 +51,7 @@ namespace Stubs
         {
             lock (sync)
             {
-                if (!Powered) { command.Clear(); return; }
+                if (!Board.PumpPowerOn) { command.Clear(); return; }
                 for (int i = offset; i < offset + count; i++)
                 {
                     char c = (char)data[i];
